@@ -706,7 +706,7 @@ namespace HWModules
             // Both transactions are built on the caller's array, so the byte read back lands in
             // RegNum[0]. That byte is the return value, and it replaces the sub-address the caller
             // passed in.
-            var I2CTransactions = new[]
+            var I2CTransactions = new I2CDevice.I2CTransaction[]
             {
                  
 

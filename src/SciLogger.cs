@@ -6,7 +6,7 @@ using System.IO.Ports;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using SWModules;
-using gpsUBlox;
+using static HWModules.gpsUBlox;
 
 namespace HWModules
 {
