@@ -85,9 +85,8 @@ namespace HWModules
                 sbTemp.Clear();
                 sbTemp.Append(sbLineToSend);
                 sbTemp.AppendLine();
-                Array.Clear(byteTemp, 0, byteTemp.Length);
-                Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
-                this.IOPort.Write(byteTemp, 0, byteTemp.Length);
+                byte[] lineBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+                this.IOPort.Write(lineBytes, 0, lineBytes.Length);
             }
         }
 
@@ -141,7 +140,7 @@ namespace HWModules
                     {
                         if (Utils.getField(inBytes, (byte)';', i, ref commandBytes) > 0)
                         {
-                            Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, 0), 1);
+                            Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
                             sbCommand.Append(Encoding.UTF8.GetChars(commandBytes));
                         }
                         else
@@ -197,13 +196,13 @@ namespace HWModules
             int valueToken = -1;
             double consoleArg = -1.0;
 
-            if (Array.IndexOf(consoleCommandMessage, (int)13) >= 0)   // \R = 13
+            if (Array.IndexOf(consoleCommandMessage, (byte)13) >= 0)   // \R = 13
             {
                 BTSend = true;
 
                 sbTemp.Clear();
                 sbTemp.Append("Processing Console Command: ");
-                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (int)13)));
+                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13)));
                 EngrLogger.writeToColumns(sbTemp);
 
                 valueToken = Array.IndexOf(consoleCommandMessage, (byte)',');
@@ -219,7 +218,7 @@ namespace HWModules
                     sbTemp.Clear();
                     sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage,
                                 valueToken + 1,
-                                Array.IndexOf(consoleCommandMessage, (int)13) - valueToken - 1));
+                                Array.IndexOf(consoleCommandMessage, (byte)13) - valueToken - 1));
 
                     try
                     {
@@ -233,7 +232,7 @@ namespace HWModules
                     {
                         sbTemp.Clear();
                         sbTemp.Append("Error parsing console command argument: ");
-                        sbTemp.Append((Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (int)13) - 1)));
+                        sbTemp.Append((Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13) - 1)));
                         EngrLogger.writeToColumns(sbTemp);
                     }
 
@@ -319,7 +318,7 @@ namespace HWModules
                 else    // No value separator, just process the command
                 {
                     sbTemp.Clear();
-                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, (int)13) - 1));
+                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, (byte)13) - 1));
                     switch (sbTemp.ToString().ToUpper())
                     {
                         case "GETDIR":
@@ -373,7 +372,7 @@ namespace HWModules
                             // Invalid command
                             sbTemp.Clear();
                             sbTemp.Append("Invalid command, try again");
-                            SendLine(sbTemp);
+                            SendLine(new StringBuilder(sbTemp.ToString()));
                             break;
                     }
                 }
@@ -382,7 +381,7 @@ namespace HWModules
             {
                 sbTemp.Clear();
                 sbTemp.Append("Received non-CR terminated Console Command: ");
-                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (int)0) - 1));
+                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0) - 1));
                 EngrLogger.writeToColumns(sbTemp);
             }
 

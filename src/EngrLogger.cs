@@ -516,9 +516,8 @@ namespace HWModules
         {
             // returns a maximum of numFilesToGet in allocated output buffer
             string[] saveFile;
-            // The listing is taken from the root directory, but openNewEngFile writes into the
-            // data subdirectory.
-            saveFile = System.IO.Directory.GetFiles(sdVol.RootDirectory);
+            saveFile = System.IO.Directory.GetFiles(sdVol.RootDirectory + "/data");
+            Array.Sort(saveFile);
 
             // Echo console command to log file
             sbTemp.Clear();
@@ -528,7 +527,7 @@ namespace HWModules
 
             // The directory is listed a second time here. If files change between the two
             // listings, the count may not match the length of saveFile.
-            numFilesOnDisk = Directory.GetFiles(sdVol.RootDirectory).Length;
+            numFilesOnDisk = Directory.GetFiles(sdVol.RootDirectory + "/data").Length;
             // number of files needs to be greater than or equal to this file id
 
             int fileId = 19;
@@ -628,11 +627,11 @@ namespace HWModules
             {
 
                 // The data directory is created on first use.
-                if (!Directory.Exists(sdVol.RootDirectory + @"\data\"))
-                    Directory.CreateDirectory(sdVol.RootDirectory + @"\data\");
+                if (!Directory.Exists(sdVol.RootDirectory + "/data/"))
+                    Directory.CreateDirectory(sdVol.RootDirectory + "/data/");
                 fileName.Clear();
                 fileName.Append(sdVol.RootDirectory);
-                fileName.Append(@"\data\");
+                fileName.Append("/data/");
                 fileName.Append("cpf001");
                 fileName.Append('.');
                 // The profile number is padded to 3 digits: profile 6 gives 007. The date and time
