@@ -179,7 +179,7 @@ namespace HWModules
 
             rawValue = bellowsPositionADC.readValue();                         //get the value from the MTS analog results
 
-            if (bellowsPosition != Int32.MaxValue)
+            if (rawValue != Int32.MaxValue)
             {
                 // Flipping the sign bit turns the ADC's offset-binary code into a two's complement
                 // value. A raw code of 0x80000000 becomes 0, which is mid-scale.
@@ -208,7 +208,7 @@ namespace HWModules
 
             rawValue = bellowsPositionADC.readValue();                         //get the value from the float linear potentiometer results
 
-            if (bellowsPosition != Int32.MaxValue)
+            if (rawValue != Int32.MaxValue)
             {
                 rawValue = (int)(rawValue ^ Int32.MinValue);                                //convert to 2's complement for true value
                 convertedReading = (float)rawValue;                             //convert to decimal float

@@ -24,7 +24,7 @@ namespace HWModules
  
 
 
-        public static bool recoveryMode = true;
+        public static bool recoveryMode { get { return SV.RecoveryMode; } set { SV.RecoveryMode = value; } }
         private static StringBuilder fileName = new StringBuilder(128);
         public static StringBuilder missionFileName = new StringBuilder(128);
         private static StringBuilder sbTemp = new StringBuilder(256);
@@ -88,7 +88,7 @@ namespace HWModules
                 ascendTable[i].parkTime = new TimeSpan(0, 0, 0);
             }
 
-            // The mission fields are copied into SV here; this happens only in
+            // The profile count and the timeout go into SV here; this happens only in
             // createStandardMission, not in createMission.
             SV.RecoveryMode = recoveryMode;
             SV.MaxProfiles = stdMaxProfiles;

@@ -52,7 +52,7 @@ namespace HWModules
 		static readonly byte[] CRLF = new byte[] {0x0D, 0x0A};
 
 		static FileQueue _fileQ;
-		static QRecord _qRecord;
+		static QRecord _qRecord = new QRecord(128, null);
 		private static StringBuilder gpsPositionSB = new StringBuilder("Lon Lat numSats gpsFixTime TTFF:\t no fix");
 
 		static FileStream msgFile;
@@ -268,11 +268,11 @@ namespace HWModules
 		public static void appendCPData(Byte[] inBytes)
 		{
 			sbTemp.Clear();
-			sbTemp.Append(System.Text.Encoding.UTF8.GetChars(inBytes));
+			sbTemp.Append(SafeEncoding.GetChars(inBytes));
 			cpData.Append(sbTemp);
 			sbTemp.Clear();
 			sbTemp.Append("Appending CP Data: ");
-			sbTemp.Append(System.Text.Encoding.UTF8.GetChars(inBytes));
+			sbTemp.Append(SafeEncoding.GetChars(inBytes));
 			EngrLogger.writeToColumns(new object[] {sbTemp});
 		}
 
@@ -377,8 +377,8 @@ namespace HWModules
 				{
 					getPH = false;
 					getNO3 = false;
-					waitForCTDThenGetPH = true;
-					waitForCTDThenGetNO3 = true;
+					waitForCTDThenGetPH = false;
+					waitForCTDThenGetNO3 = false;
 				}
 
 				if (sampleMe(Instrument.Flbb, instrumentList))
@@ -840,7 +840,8 @@ namespace HWModules
 				string line;
 				while ((line = sr.ReadLine()) != null) Debug.Print(line);
 				sr.Close();
-				msgFile = new FileStream(msgFileName.ToString(), FileMode.OpenOrCreate, FileAccess.Write);
+				msgFile = new FileStream(msgFileName.ToString(), FileMode.Append, FileAccess.Write);
+				msgFileOpen = true;
 			}
 			else
 			{
@@ -905,6 +906,8 @@ namespace HWModules
 			gpsPositionSB.Append(position.lonSB);
 			gpsPositionSB.Append('\t');
 			gpsPositionSB.Append(position.latSB);
+			gpsPositionSB.Append('\t');
+			gpsPositionSB.Append(position.numSats);
 			gpsPositionSB.Append('\t');
 			gpsPositionSB.Append(position.gpsTimeOfFix);
 			gpsPositionSB.Append('\t');

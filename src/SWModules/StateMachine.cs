@@ -17,7 +17,7 @@ namespace SWModules
         /// <summary>
         /// The text in the State column of every .eng row; EngrLogger.init is handed this builder.
         /// </summary>
-        public static readonly StringBuilder StateSB = new StringBuilder(32);
+        public static readonly StringBuilder StateSB = new StringBuilder(SV.CurrentState.ToString(), 32);
 
         private const int gpsMaxTries = 5;
         private const int statusMessageLength = 120;
