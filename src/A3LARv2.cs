@@ -110,6 +110,8 @@ namespace HWModules
         static readonly StringBuilder noCarrierResponse = new StringBuilder("NO CARRIER");
         static readonly StringBuilder connectedResponse = new StringBuilder("CONNECT");
         static readonly StringBuilder okResponse = new StringBuilder("OK");
+        static readonly byte[] sbdrtResponse = UTF8Encoding.UTF8.GetBytes("+SBDRT:");
+        static bool readingMTMessage = false;
 
         public enum ReturnCodes
         {
@@ -292,6 +294,15 @@ namespace HWModules
             // check to see if the responses should be checked for their validity
             if (waitingForResponse && !gotResponse)
                 checkResponse(qRecord.byteArray);
+
+            // The record after the +SBDRT: header is the MT message: its commands go to the console.
+            if (readingMTMessage)
+            {
+                readingMTMessage = false;
+                BTConsole.Instance.checkForConsoleCommands(qRecord.byteArray);
+            }
+            else if (Arrays.Contains(qRecord.byteArray, sbdrtResponse) >= 0)
+                readingMTMessage = true;
         }
 
         public int sendAT()
@@ -527,6 +538,7 @@ namespace HWModules
 
         public static void fakeMTSBD()
         {
+            BTConsole.Instance.checkForConsoleCommands(fakeMTSBDMessage);
         }
 
         /// <summary>
@@ -739,11 +751,11 @@ namespace HWModules
                     {
                         sbExpectedResponse.Clear();
                         sbExpectedResponse.Append("Looking for IModem-->");
-                        sbExpectedResponse.Append(UTF8Encoding.UTF8.GetChars(expectedResponse));
+                        sbExpectedResponse.Append(SafeEncoding.GetChars(expectedResponse));
                         sbExpectedResponse.AppendLine("<--");
                         sbResponse.Clear();
                         sbResponse.Append("Got-->");
-                        sbResponse.Append(UTF8Encoding.UTF8.GetChars(response));
+                        sbResponse.Append(SafeEncoding.GetChars(response));
                         sbResponse.AppendLine("<--");
                         if (Arrays.Contains(response, 0, expectedResponse, 0, expectedResponseLength) >= 0)
                         {
@@ -780,11 +792,11 @@ namespace HWModules
                             expectedResponseLength = sbdixResponses[nResp].Length;
                             sbExpectedResponse.Clear();
                             sbExpectedResponse.Append("Looking for IModem-->");
-                            sbExpectedResponse.Append(UTF8Encoding.UTF8.GetChars(expectedResponse));
+                            sbExpectedResponse.Append(SafeEncoding.GetChars(expectedResponse));
                             sbExpectedResponse.AppendLine("<--");
                             sbResponse.Clear();
                             sbResponse.Append("Got-->");
-                            sbResponse.Append(UTF8Encoding.UTF8.GetChars(response));
+                            sbResponse.Append(SafeEncoding.GetChars(response));
                             sbResponse.AppendLine("<--");
                             if (Arrays.Contains(response, 0, expectedResponse, 0, expectedResponseLength) >= 0)
                             {
@@ -798,21 +810,21 @@ namespace HWModules
                                 // gives the MT queued count 0.
                                 Utils.getField(response, commaByte, 0, ref returnField);
                                 Utils.getField(returnField, colonByte, 1, ref returnField2);
-                                sbTemp.Append(UTF8Encoding.UTF8.GetChars(returnField2));
+                                sbTemp.Append(SafeEncoding.GetChars(returnField2));
                                 sbdixMOStatus = int.Parse(sbTemp.ToString());
                                 sbTemp.Clear();
                                 System.Array.Clear(returnField, 0, returnField.Length);
                                 Utils.getField(response, commaByte, 2, ref returnField);
-                                sbTemp.Append(UTF8Encoding.UTF8.GetChars(returnField));
+                                sbTemp.Append(SafeEncoding.GetChars(returnField));
                                 sbdixMTStatus = int.Parse(sbTemp.ToString());
                                 sbTemp.Clear();
                                 System.Array.Clear(returnField, 0, returnField.Length);
                                 Utils.getField(response, commaByte, 5, ref returnField);
-                                sbTemp.Append(UTF8Encoding.UTF8.GetChars(returnField));
+                                sbTemp.Append(SafeEncoding.GetChars(returnField));
                                 sbdixMTQueued = int.Parse(sbTemp.ToString());
                                 sbTemp.Clear();
                                 sbTemp.Append("SBDIX Response: ");
-                                sbTemp.Append(UTF8Encoding.UTF8.GetChars(response));
+                                sbTemp.Append(SafeEncoding.GetChars(response));
                                 sbTemp.Append("   sbdixMOStatus = ");
                                 sbTemp.Append(sbdixMOStatus.ToString());
                                 sbTemp.Append("   sbdixMTStatus = ");
@@ -953,8 +965,8 @@ namespace HWModules
         }
         public void Disconnect()
         {
-            // The handler is reattached only if Connect detached it.
-            if (hasHandler)
+            // The handler is reattached only if Connect left it detached.
+            if (IsConnected)
             {
                 _iModem.AttachDataHandler();
             }

@@ -109,7 +109,7 @@ namespace SWModules
 
             try
             {
-                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read))
+                using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     int count;
                     while ((count = file.Read(chunk, 0, chunk.Length)) > 0)

@@ -429,6 +429,8 @@ namespace SWModules
                 {
                     session.SendFile(path);
                     session.Disconnect();
+                    // The modem takes +++ only after a second of silence on the line.
+                    Thread.Sleep(1500);
                     waitForModem(NAL_A3LAR.commands.escapeSeq);
                     waitForModem(NAL_A3LAR.commands.ath0);
                 }
