@@ -588,7 +588,7 @@ namespace HWModules
                 }
                 else
                 {
-                    SBE41Timer.Change(0, 10000);
+                    SBE41Timer.Change(10000, 10000);
                     this.SBE41TimerStopped = false;
                 }
                 return;
@@ -602,13 +602,13 @@ namespace HWModules
                 case 0:
                     sendFastPressure();
                     timerState = 1;
-                    SBE41Timer.Change(0, 1000); //wait a second
+                    SBE41Timer.Change(1000, 1000); //wait a second
                     break;
 
                 case 1:
                     sendCRLF();
                     timerState = 2;
-                    SBE41Timer.Change(0, 500); //wait a half second
+                    SBE41Timer.Change(500, 500); //wait a half second
                     break;
 
                 case 2:
@@ -630,7 +630,7 @@ namespace HWModules
                     }
                     else
                     {
-                        SBE41Timer.Change(0, 1500); //wait one and a half seconds
+                        SBE41Timer.Change(1500, 1500); //wait one and a half seconds
                         this.SBE41TimerStopped = false;
                     }
                     break;
@@ -654,7 +654,7 @@ namespace HWModules
             byte[] pField = new byte[16];
 
             inSB.Clear();
-            inSB.Append(System.Text.Encoding.UTF8.GetChars(inBytes));
+            inSB.Append(SafeEncoding.GetChars(inBytes));
 
             // CR and LF become spaces so that double.Parse sees only padding around the numbers.
             // inSB keeps the text from before this replacement.
@@ -1227,8 +1227,8 @@ namespace HWModules
 
         /// <summary>
         /// Updates the maximum only in dive, descent, transition, climb, point-sample and
-        /// bottom-profile states, so surface readings never raise it. Comparisons against NaN are
-        /// false.
+        /// bottom-profile states, so surface readings never raise it. The first reading replaces
+        /// the NaN start value.
         /// </summary>
         private void checkMaxPressureThisProfile(double currentPressure)
         {
@@ -1241,7 +1241,7 @@ namespace HWModules
                 || (SV.CurrentState == CPFStates.BottomProfileCompression))
                 
             {
-                if (currentPressure > maxPressureThisProfile)
+                if (!(currentPressure <= maxPressureThisProfile))
                     maxPressureThisProfile = currentPressure;
             }
         }
@@ -1313,13 +1313,13 @@ namespace HWModules
 
                     //get the pressure out of the struct
                     pressureFromCTD = returnedPTSRecord.pressure;
-                    SV.Pressure = pressureFromCTD;
 
                     // min value is essentially -0.002 bar == -0.001 decibars (or whatever it works out to)
 
                     if ( (pressureFromCTD > -5.0d) && (pressureFromCTD < (5000.0d )) )
                     {
                         sbe41LPF.RawPressure = pressureFromCTD;
+                        SV.Pressure = pressureFromCTD;
                         SV.PressureTimeStamp = System.DateTime.Now;
 
                         //timestamp in seconds instead of ticks

@@ -299,15 +299,13 @@ namespace HWModules
             if (SciLogger.getFLBB)
             {
                 sbTemp.Clear();
-                // SafeEncoding is used for the telemetry copy, while the debug line below uses
-                // UTF8.
                 sbTemp.Append(SafeEncoding.GetChars(qRecord.byteArray));
                 SciLogger.postSample(SciLogger.Instrument.Flbb, sbTemp);
 
                 // show the debug message if necessary
                 sbTemp.Clear();
                 sbTemp.Append("FLBB post: ");
-                sbTemp.Append(Encoding.UTF8.GetChars(qRecord.byteArray));
+                sbTemp.Append(SafeEncoding.GetChars(qRecord.byteArray));
                 EngrLogger.writeToColumns(sbTemp);
             }
         }
