@@ -21,6 +21,10 @@ namespace SWModules
 
             MessageQueue.Instance.Start();
 
+            // The mission exists before the console takes commands that change it.
+            Mission.createStandardMission();
+            Mission.documentMission();
+
             BTConsole.Instance.powerUp();
             BTConsole.Instance.init();
             EngrLogger.SendConsoleLine += BTConsole.Instance.SendLine;
@@ -49,9 +53,6 @@ namespace SWModules
 
             // The header takes the lines the instruments appended during their init.
             SciLogger.writeMsgHeader();
-
-            Mission.createStandardMission();
-            Mission.documentMission();
 
             energyMonitorTimer = new Timer(sampleEnergyMonitors, null, TimeSpan.Zero, missionConfig.EMBatteryBusSamplePeriod);
 
