@@ -45,8 +45,8 @@ namespace HWModules
                 xActions2485[1] = CreateReadTransaction(sampleBytes);
                 Thread.Sleep(200);  // Wait for conversion to take place
                 xActionReturn = Execute(xActions2485, 1000);
-                // Zero bytes moved counts as a failed read.
-                if (xActionReturn == 0)
+                // No bytes moved (-1 on an exception) counts as a failed read.
+                if (xActionReturn < 1)
                 {
                     EngrLogger.writeToColumns("Error executing 2485 Transaction = " + xActionReturn);
                     return int.MaxValue;

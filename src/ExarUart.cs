@@ -143,10 +143,6 @@ namespace HWModules
             // not getting a data receieved interrupt
             if (BytesToRead != 0)
                 dataReceivedNoSTX(this, EventArgs.Empty);
-
-            // flush any message that wasn't completed
-            if (messageIndex != 0)
-                EnqueueMessage();
         }
 
         public void dataReceivedSTX(object sender, EventArgs e)
@@ -189,10 +185,6 @@ namespace HWModules
             // not getting a data receieved interrupt
             if (BytesToRead != 0)
                 dataReceivedSTX(this, EventArgs.Empty);
-
-            // flush any message that wasn't completed
-            if (messageIndex != 0)
-                EnqueueMessage();
         }
 
         public override bool Open()
@@ -200,7 +192,7 @@ namespace HWModules
             bool retVal = base.Open();
             // The stored timeout is applied after base.Open, because the bridge exists only once
             // the port is open.
-            TimeOut = _storedTimeout;
+            if (retVal) TimeOut = _storedTimeout;
 
             return retVal;
         }

@@ -257,10 +257,9 @@ namespace HWModules
             if (!IsOpen)
                 return;
 
-            // IsOpen is not reset here, so after Close a second Close would dereference a null
-            // bridge.
             _bridge.Dispose();
             _bridge = null;
+            IsOpen = false;
         }
 
         public int BytesToRead

@@ -335,8 +335,8 @@ namespace HWModules
         /// </summary>
         private static readonly byte[] DlmBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-        // DLL  0x5F  0x2F  0x17  0x0B  0x05  0x03  0x01  0x01  
-        private static readonly byte[] DllBytes = new byte[] { 0x5F, 0x2F, 0x17, 0x0B, 0x05, 0x03, 0x01, 0x01 };
+        // DLL  0x5F  0x2F  0x17  0x0B  0x05  0x03  0x02  0x01  0x01  
+        private static readonly byte[] DllBytes = new byte[] { 0x5F, 0x2F, 0x17, 0x0B, 0x05, 0x03, 0x02, 0x01, 0x01 };
 
         private static readonly byte[] DldBytes = new byte[] { 0x0D, 0x0E, 0x0F, 0x0F, 0x0F, 0x0F, 0x0F, 0x0F, 0x0F };
 
@@ -723,12 +723,10 @@ namespace HWModules
             I2CTransactions[0] = I2CDevice.CreateWriteTransaction(RegNum);
             I2CTransactions[1] = I2CDevice.CreateReadTransaction(RegNum);
 
-            // A failed transfer is tried once more. If both attempts fail, the method still
-            // returns whatever is left in RegNum[0], which is the shifted sub-address rather than
-            // data.
-            if (Execute(I2CTransactions, TimeOut) == 0) // Execute I2C Transaction
-                if (Execute(I2CTransactions, TimeOut) == 0) // retry once
-                    ;
+            // A failed transfer is tried once more. If both attempts fail, the method returns 0.
+            if (Execute(I2CTransactions, TimeOut) < 1) // Execute I2C Transaction
+                if (Execute(I2CTransactions, TimeOut) < 1) // retry once
+                    RegNum[0] = 0;
 
 
             return RegNum[0];

@@ -452,7 +452,7 @@ namespace HWModules
                     {
 
                         _sbTemp.Clear();
-                        _sbTemp.Append(Encoding.UTF8.GetChars(_fieldBytes));
+                        _sbTemp.Append(SafeEncoding.GetChars(_fieldBytes));
 
                         // output to SWRC
                         SciLogger.postSample(SciLogger.Instrument.Ph, _sbTemp);
@@ -471,7 +471,7 @@ namespace HWModules
                     if (Utils.getField(bytes, comma, 20, ref _fieldBytes) != 0)
                     {
                         _sbTemp.Clear();
-                        _sbTemp.Append(Encoding.UTF8.GetChars(_fieldBytes));
+                        _sbTemp.Append(SafeEncoding.GetChars(_fieldBytes));
 
                         // output to SWRC
                         SciLogger.postSample(SciLogger.Instrument.NO3, _sbTemp);
@@ -807,12 +807,12 @@ namespace HWModules
 
         /// <summary>
         /// Reuses _sbTemp, so the returned string must be taken before _sbTemp is filled again.
-        /// Callers that build a message in _sbTemp must not call this in between. Trailing zero
-        /// bytes of a cleared buffer are included in the text.
+        /// Callers that build a message in _sbTemp must not call this in between. The text ends
+        /// at the first zero byte.
         /// </summary>
         private string UtfString(byte[] bytes)
         {
-            return _sbTemp.Clear().Append(Encoding.UTF8.GetChars(bytes)).ToString();
+            return _sbTemp.Clear().Append(SafeEncoding.GetChars(bytes)).ToString();
         }
 
         private bool ProcessSampleCounterResponse(byte[] bytes, ResponseCode code)
@@ -1419,8 +1419,8 @@ namespace HWModules
         }
 
         /// <summary>
-        /// Abandons every sequence so that the next call of each restarts from step 0.
-        /// _spectraSequence and the pending wait state are not reset.
+        /// Abandons every sequence and the pending wait so that the next call of each restarts
+        /// from step 0.
         /// </summary>
         public void ResetSequencers()
         {
@@ -1428,8 +1428,10 @@ namespace HWModules
             _ctdSequence = -1;
             _dlSequence = -1;
             _fitSequence = -1;
+            _spectraSequence = -1;
             _sampleSequence = -1;
             _pHandN3ModeNum = -1;
+            _wfrState = WfrState.Uninitialized;
         }
 
         #endregion Sample Sequence
@@ -1572,6 +1574,7 @@ namespace HWModules
                     if (_lastResponse == ResponseCode.Eof)
                     {
                         _dlSequence = -1;
+                        _wfrState = WfrState.Uninitialized;
                         return 1;
                     }
                     return 0;
