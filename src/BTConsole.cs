@@ -84,7 +84,7 @@ namespace HWModules
             {
                 sbTemp.Clear();
                 sbTemp.Append(sbLineToSend);
-                sbTemp.AppendLine();
+                sbTemp.Append("\r\n");
                 byte[] lineBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
                 this.IOPort.Write(lineBytes, 0, lineBytes.Length);
             }

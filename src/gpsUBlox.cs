@@ -200,9 +200,8 @@ namespace HWModules
                 // At least 4 satellites are required; -1 from a parse failure also lands here.
                 if (gpsPosition.numSats >= 4)
                 {
-                    // gpsTryNum is not reset on success, so a later series measures TTFF from the
-                    // old first try.
-                    gpsPosition.gpsTTFF = (DateTime.Now - gpsFirstTryTime);
+                    latestPosition.gpsTTFF = (DateTime.Now - gpsFirstTryTime);
+                    gpsTryNum = 0;
                     EngrLogger.writeToColumns("Succesful GPS getPosition");
                     return gpsPosition.numSats;
                 }
@@ -229,11 +228,12 @@ namespace HWModules
         }   //getGPSPosition
 
         /// <summary>
-        /// Tries PUBX,00 up to three times. If no reply has the prefix, latestPosition keeps the
-        /// values of the last good parse.
+        /// Tries PUBX,00 up to three times. If no reply has the prefix, numSats is -1 and the rest
+        /// of latestPosition keeps the values of the last good parse.
         /// </summary>
         public GPSPosition getPUBX00Position()
         {
+            latestPosition.numSats = -1;
             for (int i = 0; i < 3; i++)
             {
                 pubx00ReturnBytes = sendI2CCmd(commandPUBX00);
@@ -377,7 +377,7 @@ namespace HWModules
 				// after the message id.
 				SWModules.Utils.getField(inBytes, comma, 2, ref fieldBytes);
 				position.gpsTimeOfFix.Clear();
-				position.gpsTimeOfFix.Append(System.Text.Encoding.UTF8.GetChars(fieldBytes));
+				position.gpsTimeOfFix.Append(SafeEncoding.GetChars(fieldBytes));
 
 				// lat and N/S, then lon and E/W
 				Array.Clear(fieldBytes, 0, fieldBytes.Length);
@@ -385,20 +385,20 @@ namespace HWModules
 				// "3722.46961270 N".
 				SWModules.Utils.getField(inBytes, comma, 3, ref fieldBytes);
 				position.latSB.Clear();
-				position.latSB.Append(System.Text.Encoding.UTF8.GetChars(fieldBytes));
+				position.latSB.Append(SafeEncoding.GetChars(fieldBytes));
                 position.latSB.Append(' ');
                 Array.Clear(fieldBytes, 0, fieldBytes.Length);
 				SWModules.Utils.getField(inBytes, comma, 4, ref fieldBytes);
-				position.latSB.Append(System.Text.Encoding.UTF8.GetChars(fieldBytes));
+				position.latSB.Append(SafeEncoding.GetChars(fieldBytes));
 
 				Array.Clear(fieldBytes, 0, fieldBytes.Length);
 				SWModules.Utils.getField(inBytes, comma, 5, ref fieldBytes);
 				position.lonSB.Clear();
-				position.lonSB.Append(System.Text.Encoding.UTF8.GetChars(fieldBytes));
+				position.lonSB.Append(SafeEncoding.GetChars(fieldBytes));
                 position.lonSB.Append(' ');
                 Array.Clear(fieldBytes, 0, fieldBytes.Length);
 				SWModules.Utils.getField(inBytes, comma, 6, ref fieldBytes);
-				position.lonSB.Append(System.Text.Encoding.UTF8.GetChars(fieldBytes));
+				position.lonSB.Append(SafeEncoding.GetChars(fieldBytes));
 
 				//nums of sats
 				Array.Clear(fieldBytes, 0, fieldBytes.Length);
@@ -477,7 +477,7 @@ namespace HWModules
 
             //first Execute to send cmd
             cmdXaction[0] = CreateWriteTransaction(command);
-            if (Execute(cmdXaction, 2000) == 0)
+            if (Execute(cmdXaction, 2000) < 1)
             {				
 				EngrLogger.writeToColumns("ERROR: Timeout error gpsUBlox sendI2CCmd method first Execute command");
             }
@@ -495,7 +495,7 @@ namespace HWModules
             // two seconds plus any timeouts.
             for (int j = 0; j < 10; j++)       //sometimes return 0 count so retry
             {
-                if (Execute(numBytesXAction, 2000) == 0)
+                if (Execute(numBytesXAction, 2000) < 1)
                 {					
 					EngrLogger.writeToColumns("ERROR: Timeout gpsUBlox sendI2CCmd method second Execute command");
                 }
@@ -525,7 +525,7 @@ namespace HWModules
                 // the 256-byte buffer is full.
                 for (int k = 0; k < byteCount; k++)
                 {
-                    if (Execute(readFFXAction, 1000) == 0)
+                    if (Execute(readFFXAction, 1000) < 1)
                     {						
 						EngrLogger.writeToColumns("ERROR: Timeout error gpsUBlox sendI2CCmd method third Execute command");
                     }
