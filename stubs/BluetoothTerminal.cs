@@ -41,6 +41,18 @@ namespace Stubs
             Send(line + "\r\n");
         }
 
+        /// <summary>The operator types text one key at a time: each character goes out on its own.</summary>
+        public void Keys(string text)
+        {
+            lock (sync)
+                received.Clear();
+            foreach (char key in text)
+            {
+                Send(key.ToString());
+                Thread.Sleep(5);
+            }
+        }
+
         /// <summary>Waits until the text received since the last Type contains the given text.</summary>
         public bool WaitFor(string text, TimeSpan timeout)
         {

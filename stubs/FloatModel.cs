@@ -13,13 +13,13 @@ namespace Stubs
         public const double BellowsMax = 275;
 
         /// <summary>Bellows position at which the float is neutrally buoyant, mm.</summary>
-        public const double NeutralPosition = 155;
+        public const double NeutralPosition = 180;
 
         /// <summary>Pump: 30000 counts/s moves the bellows about 15 mm/s.</summary>
         public const double MillimetresPerCount = 0.0005;
 
         /// <summary>Sinking speed per mm of bellows beyond neutral, dbar/s (a larger bellows sinks).</summary>
-        public const double SpeedPerMillimetre = 0.003;
+        public const double SpeedPerMillimetre = 0.004;
 
         private const int stepMilliseconds = 100;
         private readonly object sync = new object();
