@@ -1,4 +1,3 @@
-using System;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -35,15 +34,8 @@ namespace HWModules
         private Radiometer1()
         {
             IOPort = new ExarUart("RADIOMETER1", new ProcessMessage(this.processMessage), "COM8", 19200, Parity.None, 8, StopBits.One, 5000, 20, false, 0);
-            try
-            {
-                if (!IOPort.Open())
-                    EngrLogger.writeToColumns("ERROR: Radiometer port COM8 did not open");
-            }
-            catch (Exception ex)
-            {
-                EngrLogger.writeToColumns("ERROR: Radiometer port COM8 did not open: " + ex.Message);
-            }
+            if (!IOPort.Open())
+                EngrLogger.writeToColumns("ERROR: Radiometer port COM8 did not open");
         }
 
         public static Radiometer1 Instance
@@ -80,33 +72,17 @@ namespace HWModules
         /// </summary>
         public void processMessage(QRecord qRecord)
         {
-            if (double.IsNaN(SV.Pressure))
-            {
-                // No pressure column is written while SV.Pressure is NaN.
-                EngrLogger.writeToColumns(
-                    EngrLogger.ColumnNums.dateTime,
-                    qRecord.timeStamp,
-                    EngrLogger.ColumnNums.state,
-                    qRecord.state,
-                    EngrLogger.ColumnNums.comment,
-                    RadiometerHeader,
-                    EngrLogger.ColumnNums.OCR,
-                    qRecord.byteArray);
-            }
-            else
-            {
-                EngrLogger.writeToColumns(
-                    EngrLogger.ColumnNums.dateTime,
-                    qRecord.timeStamp,
-                    EngrLogger.ColumnNums.state,
-                    qRecord.state,
-                    EngrLogger.ColumnNums.comment,
-                    RadiometerHeader,
-                    EngrLogger.ColumnNums.pressure,
-                    SV.Pressure,
-                    EngrLogger.ColumnNums.OCR,
-                    qRecord.byteArray);
-            }
+            EngrLogger.writeToColumns(
+                EngrLogger.ColumnNums.dateTime,
+                qRecord.timeStamp,
+                EngrLogger.ColumnNums.state,
+                qRecord.state,
+                EngrLogger.ColumnNums.comment,
+                RadiometerHeader,
+                EngrLogger.ColumnNums.pressure,
+                SV.Pressure,
+                EngrLogger.ColumnNums.OCR,
+                qRecord.byteArray);
 
             if (SciLogger.getRadiometer)
             {
