@@ -55,7 +55,7 @@ namespace CPF.Tests
             string eng = EngrLogger.fileName.ToString();
             string msg = EngrLogger.fileNameBase + ".msg";
             int mark = FloatFixture.EngMark();
-            FloatFixture.Type("$PARKPRESSURE,5");
+            FloatFixture.Type("$PARKPRESSURE,10");
             FloatFixture.Type("$PARKTIME,1");
             FloatFixture.Type("$MAXPROFILES,1");
             FloatFixture.Type("$GO");
@@ -76,7 +76,7 @@ namespace CPF.Tests
             string[][] pid = rows.Where(r => r[4] == "Vel PID Values").ToArray();
             Assert.Contains(pid, r => r[3] == "Descending" && double.Parse(r[sp]) == -0.2 && double.Parse(r[ucps]) != 0);
             Assert.Contains(pid, r => r[3] == "Ascending" && double.Parse(r[sp]) == 0.1 && double.Parse(r[ucps]) != 0);
-            Assert.True(rows.Where(r => r.Length > raw && r[4] == "SBE41 Message").Max(r => double.Parse(r[raw])) >= 5);
+            Assert.True(rows.Where(r => r.Length > raw && r[4] == "SBE41 Message").Max(r => double.Parse(r[raw])) >= 10);
 
             // Park and ascent samples, then the GPS line and the footer of the closed .msg file.
             string msgText = FloatFixture.ReadShared(msg);
