@@ -37,6 +37,7 @@ namespace Stubs
         private readonly object sync = new object();
         private readonly StringBuilder line = new StringBuilder();
         private readonly List<byte> callData = new List<byte>();
+        private readonly List<byte[]> earlierCalls = new List<byte[]>();
         private readonly Queue<string> gatewayMT = new Queue<string>();
         private readonly List<string> sentMO = new List<string>();
         private Mode mode = Mode.Command;
@@ -87,6 +88,12 @@ namespace Stubs
         public byte[] CallData
         {
             get { lock (sync) return callData.ToArray(); }
+        }
+
+        /// <summary>The data of every call before the last one, in order.</summary>
+        public byte[][] EarlierCalls
+        {
+            get { lock (sync) return earlierCalls.ToArray(); }
         }
 
         /// <summary>Each MO text that went out in a successful SBD session, in order.</summary>
@@ -309,6 +316,8 @@ namespace Stubs
                 connected = signal > 0 && !DialFails && Powered;
                 if (connected)
                 {
+                    if (callData.Count > 0)
+                        earlierCalls.Add(callData.ToArray());
                     callData.Clear();
                     inCall = true;
                     mode = Mode.Data;

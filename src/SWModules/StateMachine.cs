@@ -383,8 +383,20 @@ namespace SWModules
             else
                 EngrLogger.writeToColumns("No Iridium signal, SBD skipped");
 
-            if (SV.UploadEngrFile || SV.UploadLastEngrFile)
-                uploadEngrFile(modem);
+            if (SV.UploadEngrFile)
+            {
+                // $UPENGR,n: file n of the GETDIR listing.
+                if (!BTConsole.DirectoryValid)
+                    EngrLogger.getDirectory();
+                int fileNum = BTConsole.uploadEngrFileNum;
+                uploadFile(modem, (fileNum >= 0 && fileNum < EngrLogger.sbFileNames.Length) ? EngrLogger.sbFileNames[fileNum].ToString() : "");
+                SV.UploadEngrFile = false;
+            }
+            if (SV.UploadLastEngrFile)
+            {
+                uploadFile(modem, new string(SafeEncoding.GetChars(SciLogger.DequeueLastFileClosed.byteArray)));
+                SV.UploadLastEngrFile = false;
+            }
 
             modem.powerDown();
         }
@@ -401,47 +413,32 @@ namespace SWModules
         }
 
         /// <summary>
-        /// Sends the file asked for by $UPENGR (from the GETDIR listing), or else the engineering
-        /// file closed last, over a RUDICS call.
+        /// Sends one file over a RUDICS call.
         /// </summary>
-        private static void uploadEngrFile(IridiumModem1 modem)
+        private static void uploadFile(IridiumModem1 modem, string path)
         {
-            string path;
-            if (SV.UploadEngrFile)
-            {
-                if (!BTConsole.DirectoryValid)
-                    EngrLogger.getDirectory();
-                int fileNum = BTConsole.uploadEngrFileNum;
-                path = (fileNum >= 0 && fileNum < EngrLogger.sbFileNames.Length) ? EngrLogger.sbFileNames[fileNum].ToString() : "";
-            }
-            else
-                path = new string(SafeEncoding.GetChars(SciLogger.DequeueLastFileClosed.byteArray));
-
             sbTemp.Clear();
             sbTemp.Append("Uploading file: ");
             sbTemp.Append(path);
             EngrLogger.writeToColumns(sbTemp);
 
-            if (File.Exists(path))
+            if (!File.Exists(path))
             {
-                IridiumPosixSession session = new IridiumPosixSession(modem);
-                if (session.Connect(null) == 0)
-                {
-                    session.SendFile(path);
-                    session.Disconnect();
-                    // The modem takes +++ only after a second of silence on the line.
-                    Thread.Sleep(1500);
-                    waitForModem(NAL_A3LAR.commands.escapeSeq);
-                    waitForModem(NAL_A3LAR.commands.ath0);
-                }
-                else
-                    EngrLogger.writeToColumns("Upload failed: no connection");
+                EngrLogger.writeToColumns("Upload failed: no such file");
+                return;
+            }
+            IridiumPosixSession session = new IridiumPosixSession(modem);
+            if (session.Connect(null) == 0)
+            {
+                session.SendFile(path);
+                session.Disconnect();
+                // The modem takes +++ only after a second of silence on the line.
+                Thread.Sleep(1500);
+                waitForModem(NAL_A3LAR.commands.escapeSeq);
+                waitForModem(NAL_A3LAR.commands.ath0);
             }
             else
-                EngrLogger.writeToColumns("Upload failed: no such file");
-
-            SV.UploadEngrFile = false;
-            SV.UploadLastEngrFile = false;
+                EngrLogger.writeToColumns("Upload failed: no connection");
         }
 
         /// <summary>

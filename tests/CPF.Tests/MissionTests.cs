@@ -31,6 +31,9 @@ namespace CPF.Tests
             string msg = EngrLogger.fileNameBase + ".msg";
             int sent = Stubs.Board.Iridium.SentMO.Length;
             Stubs.Board.Iridium.QueueMT("$MAXPROFILES,3;$PARKTIME,5");
+            FloatFixture.Type("$GETDIR");
+            FloatFixture.Type("$UPENGR,1");
+            string asked = EngrLogger.sbFileNames[1].ToString();
             try
             {
                 StateMachine.SurfaceTasks(true);
@@ -40,8 +43,11 @@ namespace CPF.Tests
                 Assert.StartsWith("cpf001 profile 0 lat ", Stubs.Board.Iridium.SentMO.Last());
                 Assert.True(FloatFixture.WaitFor(() => SV.MaxProfiles == 3, 5));
                 Assert.Equal(TimeSpan.FromMinutes(5), Mission.descendTable[0].parkTime);
+                // The file asked for by $UPENGR, then the engineering file just closed.
+                Assert.EndsWith(".log", asked);
+                Assert.Equal(File.ReadAllBytes(asked).Concat(new byte[] { 13, 10 }), Stubs.Board.Iridium.EarlierCalls.Last());
                 Assert.Equal(File.ReadAllBytes(eng).Concat(new byte[] { 13, 10 }), Stubs.Board.Iridium.CallData);
-                Assert.False(SV.UploadLastEngrFile);
+                Assert.False(SV.UploadEngrFile || SV.UploadLastEngrFile);
             }
             finally
             {
