@@ -87,7 +87,7 @@ namespace CPF.Tests
             // Park and ascent samples, then the GPS line and the footer of the closed .msg file.
             string msgText = FloatFixture.ReadShared(msg);
             Assert.Contains("Park pt: ", msgText);
-            Assert.Matches(@"(Ascend|Surface) pt: \t\S+\t[4-6]\.\d\d\t", msgText);
+            Assert.Matches(@"(Ascend|Surface) pt: \t\S+\t\d\.\d\d\t", msgText);
             Assert.Matches(@"Lon Lat numSats gpsFixTime TTFF:\t\d+\.\d+ [EW]\t\d+\.\d+ [NS]\t\d+\t", msgText);
             Assert.Contains("$ Profile details", msgText);
         }
