@@ -76,16 +76,12 @@ namespace HWModules
         }
 
         private static StringBuilder sbTemp = new StringBuilder(512);
-        private static byte[] byteTemp = new byte[1024];
 
         public void SendLine(StringBuilder sbLineToSend)
         {
             if (BTSend == true)
             {
-                sbTemp.Clear();
-                sbTemp.Append(sbLineToSend);
-                sbTemp.Append("\r\n");
-                byte[] lineBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+                byte[] lineBytes = Encoding.UTF8.GetBytes(sbLineToSend.ToString() + "\r\n");
                 this.IOPort.Write(lineBytes, 0, lineBytes.Length);
             }
         }
@@ -372,7 +368,7 @@ namespace HWModules
                             // Invalid command
                             sbTemp.Clear();
                             sbTemp.Append("Invalid command, try again");
-                            SendLine(new StringBuilder(sbTemp.ToString()));
+                            SendLine(sbTemp);
                             break;
                     }
                 }

@@ -20,7 +20,6 @@ namespace SWModules
         public static readonly StringBuilder StateSB = new StringBuilder(SV.CurrentState.ToString(), 32);
 
         private const int gpsMaxTries = 5;
-        private const int statusMessageLength = 120;
 
         private static readonly StringBuilder sbTemp = new StringBuilder(256);
         private static readonly ManualResetEvent missionEnded = new ManualResetEvent(false);
