@@ -33,7 +33,7 @@ namespace HWModules
 
         static readonly byte[] baEscapeSeq = UTF8Encoding.UTF8.GetBytes("+");
 
-        static readonly byte[] noEcho = UTF8Encoding.UTF8.GetBytes("ATEn=0\r");
+        static readonly byte[] noEcho = UTF8Encoding.UTF8.GetBytes("ATE0\r");
 
         static readonly byte[] a3laK0 = UTF8Encoding.UTF8.GetBytes("AT&K0\r");
         private static readonly StringBuilder sbTemp = new StringBuilder(2000);
@@ -512,7 +512,8 @@ namespace HWModules
             if (baNumber.Length <= 0)
                 return -1;
 
-            WriteArray(baATDRUDICS);
+            WriteArray(baATD);
+            WriteArray(baNumber);
             
             if (baNumber[baNumber.Length - 1] != 13)
                 IOPort.WriteByte(13);
@@ -759,16 +760,16 @@ namespace HWModules
                         sbResponse.AppendLine("<--");
                         if (Arrays.Contains(response, 0, expectedResponse, 0, expectedResponseLength) >= 0)
                         {
-                            gotResponse = true;
                             sbTemp.Clear();
                             sbTemp.Append("iModem correct response: ");
                             sbTemp.Append(sbExpectedResponse);
                             sbTemp.Append(sbResponse);
                             EngrLogger.writeToColumns(sbTemp);
                             // Signal strength is parsed only from a record already matched as the
-                            // CSQ reply.
+                            // CSQ reply, before the waiting caller is told of the match.
                             if (currentCommand == commands.csq)
                                 parseSQ(response);
+                            gotResponse = true;
                         }
                         else
                         {
@@ -800,7 +801,6 @@ namespace HWModules
                             sbResponse.AppendLine("<--");
                             if (Arrays.Contains(response, 0, expectedResponse, 0, expectedResponseLength) >= 0)
                             {
-                                gotResponse = true;
                                 sbTemp.Clear();
                                 System.Array.Clear(returnField, 0, returnField.Length);
                                 System.Array.Clear(returnField2, 0, returnField2.Length);
@@ -832,6 +832,8 @@ namespace HWModules
                                 sbTemp.Append("   sbdixMTQueued = ");
                                 sbTemp.Append(sbdixMTQueued.ToString());
                                 EngrLogger.writeToColumns(sbTemp);
+                                // The waiting caller is told of the match once the status fields are set.
+                                gotResponse = true;
                                 break;
                             }
                             else
@@ -924,7 +926,10 @@ namespace HWModules
             _iModem.ReleaseDataHandler();
 
             hasHandler = true;
-            _iModem.dialDefaultRudics();
+            if (phonenumber == null)
+                _iModem.dialDefaultRudics();
+            else
+                _iModem.dialNumber(phonenumber);
 
             int ret = 0;
             // Waits for up to 90 (ExpectEither's time unit) for any of the three strings. The

@@ -123,7 +123,8 @@ namespace HWModules
 
             sbTemp.Clear();
             sbTemp.Append("Received SBD Command: ");
-            sbTemp.Append((Encoding.UTF8.GetChars(inBytes)).ToString());
+            sbTemp.Append(SafeEncoding.GetChars(inBytes));
+            EngrLogger.writeToColumns(sbTemp);
 
             for (int i = 0; i < 10; i++) // check for up to 10 commands in message
             {
@@ -230,6 +231,7 @@ namespace HWModules
                         sbTemp.Append("Error parsing console command argument: ");
                         sbTemp.Append((Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13) - 1)));
                         EngrLogger.writeToColumns(sbTemp);
+                        return;
                     }
 
                     // NOTE: NOT case sensitive
@@ -377,7 +379,7 @@ namespace HWModules
             {
                 sbTemp.Clear();
                 sbTemp.Append("Received non-CR terminated Console Command: ");
-                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0) - 1));
+                sbTemp.Append(new string(SafeEncoding.GetChars(consoleCommandMessage)).TrimEnd('\n'));
                 EngrLogger.writeToColumns(sbTemp);
             }
 

@@ -50,7 +50,7 @@ namespace CPF.Tests
                 Assert.Contains("ParkPressure value out of range", FloatFixture.Type("$PARKPRESSURE,4"));
                 string rows = FloatFixture.Type("$MISSIONTIMEOUT,abc");
                 Assert.Contains("Error parsing console command argument: $MISSIONTIMEOUT,ab", rows);
-                Assert.Contains("MissionTimeout value out of range", rows);
+                Assert.DoesNotContain("MissionTimeout value out of range", rows);
                 Assert.Equal(7, SV.MaxProfiles);
                 Assert.Equal(12.5f, Mission.descendTable[0].pressure);
 
@@ -99,11 +99,17 @@ namespace CPF.Tests
         }
 
         [Fact]
-        public void UnknownCommandIsAnswered()
+        public void UnknownCommandIsAnsweredAndAnUnterminatedOneLogged()
         {
             Board.Terminal.Type("$NOSUCH");
 
             Assert.True(Board.Terminal.WaitFor("Invalid command, try again\r\n", TimeSpan.FromSeconds(10)), Board.Terminal.ReceivedText);
+
+            // A command without its CR, in an array that has no zero byte after it, is only logged.
+            int mark = FloatFixture.EngMark();
+            BTConsole.Instance.processConsoleCommand(System.Text.Encoding.UTF8.GetBytes("$GO\n"));
+            Assert.Contains("Received non-CR terminated Console Command: $GO\r\n", FloatFixture.EngRows(mark));
+            Assert.False(SV.SurfaceOpsGo);
         }
 
         /// <summary>The program as the README starts it: it boots and ends on $EXIT.</summary>

@@ -54,6 +54,9 @@ namespace CPF.Tests
             try
             {
                 Assert.Equal(-2, new IridiumPosixSession(modem).Connect(null));
+                // A number given to Connect is the one dialled.
+                Assert.Equal(-2, new IridiumPosixSession(modem).Connect(Encoding.ASCII.GetBytes("00881600005392")));
+                Assert.Equal("00881600005392", Board.Iridium.DialledNumber);
                 Board.Iridium.Signal = 4;
                 Assert.Equal(1, Wait(NAL_A3LAR.commands.csq));
             }
