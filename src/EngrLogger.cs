@@ -45,9 +45,6 @@ namespace HWModules
         // capital B for byte[] (non-serializeable) counterpart of sbWrite
         private static StringBuilder sbWrite = new StringBuilder(4096);
 
-        // buffer for holding write buffer (getting rid of unsafe)
-        private static byte[] writeArray = new byte[4096];
-
         // maximum number of files listed by getDirectory
         private const int numFilesToGet = 20;
 
@@ -230,8 +227,8 @@ namespace HWModules
 
             sdVol = new VolumeInfo("\\SD");
 
-            // SDMounted is set to true without checking the card, and the later if (SDMounted)
-            // test is therefore always true here, so init always returns true.
+            // SDMounted is set to true without checking the card; init returns true only if the
+            // .eng file was opened.
             SDMounted = true;
 
             // A failure while opening the .eng file is caught inside openNewEngFile and only
@@ -305,7 +302,7 @@ namespace HWModules
             sbTemp.Append(BuoyancyEngine.PlatVel.h.ToString());
             writeToColumns(sbTemp);
 
-            if (SDMounted)
+            if (engFileOpen)
             {
                 sbTemp.Clear();
                 sbTemp.Append("Engr Logger Initialized");
@@ -326,8 +323,8 @@ namespace HWModules
             writeToColumns(msg);
         }
         /// <summary>
-        /// Synchronized serializes calls on the type lock. openNewEngFile's header write uses
-        /// loggerLock instead, which is a different lock.
+        /// Synchronized serializes calls on the type lock, which openNewEngFile also holds until
+        /// the header is written.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void writeToColumns(params Object[] values)
@@ -433,14 +430,11 @@ namespace HWModules
 
                 if (SDMounted)
                 {
-                    Array.Clear(writeArray, 0, writeArray.Length);
-                    // The copy length is sbWrite.Length in characters. For non-ASCII text the
-                    // UTF-8 byte count is larger, so part of the line is cut off. A line longer
-                    // than 4096 bytes makes Array.Copy throw, and the outer catch handles it.
-                    Array.Copy(Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, sbWrite.Length);
+                    // Every UTF-8 byte of the line is written, whatever its length.
+                    byte[] rowBytes = Encoding.UTF8.GetBytes(sbWrite.ToString());
                     try
                     {
-                        engrLogFile.Write(writeArray, 0, sbWrite.Length);
+                        engrLogFile.Write(rowBytes, 0, rowBytes.Length);
                         SendConsoleLine(sbWrite);
                     }
                     catch
@@ -613,11 +607,13 @@ namespace HWModules
             SciLogger.closeLogFile();
             SciLogger.openNewLogFile();
             writeToColumns("Opened new .log file");
-            // Flags the finished .eng file for upload, even when the new file could not be opened.
+            // Flags the finished .eng file for upload, even when the new file could not be opened,
+            // which returns -1.
             SWModules.SV.UploadLastEngrFile = true;
-            return 1;
+            return engFileOpen ? 1 : -1;
         }
         //use this method to create new filenames for eng files
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void openNewEngFile()
         {
             if (engFileOpen)
@@ -660,7 +656,8 @@ namespace HWModules
                 // the new header overwrites its start and leaves any older bytes after it.
                 engrLogFile = new FileStream(fileName.ToString(), FileMode.OpenOrCreate, FileAccess.Write);
                 engFileOpen = true;
-                // The header is written after a one-second delay.
+                // The header is written after a one-second delay. Rows logged meanwhile wait for
+                // the lock this method holds, so they follow the header.
                 Thread.Sleep(1000);
                 lock (loggerLock)
                 {

@@ -806,13 +806,12 @@ namespace HWModules
         }
 
         /// <summary>
-        /// Reuses _sbTemp, so the returned string must be taken before _sbTemp is filled again.
-        /// Callers that build a message in _sbTemp must not call this in between. The text ends
-        /// at the first zero byte.
+        /// A new string, so the sequencer and the receive thread can both call it while the other
+        /// uses _sbTemp. The text ends at the first zero byte.
         /// </summary>
         private string UtfString(byte[] bytes)
         {
-            return _sbTemp.Clear().Append(SafeEncoding.GetChars(bytes)).ToString();
+            return new string(SafeEncoding.GetChars(bytes));
         }
 
         private bool ProcessSampleCounterResponse(byte[] bytes, ResponseCode code)

@@ -573,6 +573,9 @@ namespace HWModules
 
 		public static void postSample(Instrument sample, StringBuilder sampleSB)
 		{
+			// Only a post that comes while a requested instrument is outstanding can write the row:
+			// a late sample, or one with no cycle, writes none.
+			Boolean writeIt = getCTD || getFLBB || getNO3 || getRadiometer || getOptode || getPH;
 			switch (sample)
 			{
 				case Instrument.Ctd:
@@ -768,7 +771,6 @@ namespace HWModules
 			
 			// A row is written once no requested instrument is outstanding. Posting the CTD sample
 			// with pH selected turns on getPH, so that posting does not write yet.
-			Boolean writeIt = true;
 			
 			if (getCTD)
 			{

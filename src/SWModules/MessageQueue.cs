@@ -78,7 +78,7 @@ namespace SWModules
                     sbTemp.Clear();
                     sbTemp.Append("ERROR: MessageQueue handler exception: ");
                     sbTemp.Append(ex.ToString());
-                    // An .eng line holds at most 4096 bytes, so a long stack trace is cut.
+                    // A long stack trace is cut, so the .eng row stays short.
                     if (sbTemp.Length > maxLogLength)
                         sbTemp.Length = maxLogLength;
                     try

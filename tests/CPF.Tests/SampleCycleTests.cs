@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using HWModules;
 using Stubs;
 using SWModules;
@@ -87,6 +89,38 @@ namespace CPF.Tests
             Assert.Equal(new[] { "NaN", "NaN" }, new[] { row[8], row[9] });
             Assert.DoesNotContain("[MSC]", FloatFixture.EngRows(mark));
             Assert.False(SciLogger.waitForCTDThenGetPH || SciLogger.waitForCTDThenGetNO3);
+
+            // A pH sample that comes after the row, as a late MSC reply does, writes no second row.
+            string msg = EngrLogger.fileNameBase + ".msg";
+            int rows = Regex.Matches(FloatFixture.ReadShared(msg), "Anchor pt:").Count;
+            CPFStates state = SV.CurrentState;
+            SV.CurrentState = CPFStates.AtAnchor;
+            mark = FloatFixture.EngMark();
+            try
+            {
+                FloatFixture.WaitFor(() => MSC1.Instance.SequenceSample(MSC.SampleMode.DuraFET) != 0, 60);
+                Assert.True(FloatFixture.WaitFor(() => FloatFixture.EngRows(mark).Contains("[MSC] Post: "), 10));
+            }
+            finally
+            {
+                SV.CurrentState = state;
+            }
+            Assert.Equal(rows, Regex.Matches(FloatFixture.ReadShared(msg), "Anchor pt:").Count);
+        }
+
+        /// <summary>The printout closes the .msg file and reopens it for the rows that follow.</summary>
+        [Fact]
+        public void PrintedMsgFileKeepsItsTextAndTakesLaterRows()
+        {
+            string msg = EngrLogger.fileNameBase + ".msg";
+            string before = FloatFixture.ReadShared(msg);
+
+            SciLogger.printLastMsgFile();
+            SciLogger.writeMsgComment(new StringBuilder("after the printout"));
+
+            string after = FloatFixture.ReadShared(msg);
+            Assert.StartsWith(before, after);
+            Assert.EndsWith("$ after the printout\r\n", after);
         }
     }
 }

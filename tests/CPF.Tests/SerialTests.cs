@@ -38,6 +38,19 @@ namespace CPF.Tests
                     Thread.Sleep(100);
                 }
                 Assert.InRange(polls.Count, 2, 4);
+
+                // While profiling, each reading can raise the profile's maximum, the first one too.
+                CPFStates state = SV.CurrentState;
+                SBE41CTD.maxPressureThisProfile = double.NaN;
+                SV.CurrentState = CPFStates.OceanProfileDescend;
+                try
+                {
+                    Assert.True(FloatFixture.WaitFor(() => SBE41CTD.maxPressureThisProfile > Board.Float.Pressure - 1, 10));
+                }
+                finally
+                {
+                    SV.CurrentState = state;
+                }
             }
             finally
             {
