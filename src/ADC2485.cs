@@ -40,13 +40,16 @@ namespace HWModules
             {
                 // Create the actions
                 xActions2485[0] = CreateWriteTransaction(mode4); // This command starts a conversion
-                // The one-byte command 4 and the 4-byte read go out together in a single Execute
-                // call.
+                // The one-byte command 4 goes out first; the 4-byte read follows in its own
+                // Execute call once the conversion it started is done.
                 xActions2485[1] = CreateReadTransaction(sampleBytes);
+                Thread.Sleep(200);  // Let a conversion started by the last transfer end
+                xActionReturn = Execute(new I2CDevice.I2CTransaction[] { xActions2485[0] }, 1000);
                 Thread.Sleep(200);  // Wait for conversion to take place
-                xActionReturn = Execute(xActions2485, 1000);
-                // No bytes moved (-1 on an exception) counts as a failed read.
-                if (xActionReturn < 1)
+                if (xActionReturn > 0)
+                    xActionReturn = Execute(new I2CDevice.I2CTransaction[] { xActions2485[1] }, 1000);
+                // Anything but the 4 sample bytes (-1 on an exception) counts as a failed read.
+                if (xActionReturn != sampleBytes.Length)
                 {
                     EngrLogger.writeToColumns("Error executing 2485 Transaction = " + xActionReturn);
                     return int.MaxValue;

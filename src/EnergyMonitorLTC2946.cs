@@ -189,7 +189,7 @@ namespace HWModules
         /// <returns></returns>
         public EM_VandI getVandI()
         {
-            // Both fields start as NaN, so a channel whose transfer returns 0 is reported as NaN
+            // Both fields start as NaN, so a channel whose transfer fails is reported as NaN
             // rather than keeping the previous reading.
             _emVandI.current = double.NaN;
             _emVandI.voltage = double.NaN;
@@ -210,12 +210,12 @@ namespace HWModules
             // the high nibble of the second byte, giving a 12-bit count from 0 to 4095.
             _rt = CreateReadTransaction(registerBytes2);   //  Create read transaction wtih 2 bytes allocated to receive lead in and data value
             _xActions2946 = new I2CDevice.I2CTransaction[] { _wt, _rt }; //  Transaction hold array, total of two transactions
-            // The 500 ms timeout applies to the whole write-then-read pair. Only a return of 0
-            // counts as failure; a partial count of 1 still goes on to scale whatever is in the
-            // buffer.
-            _xActionReturn = Execute(_xActions2946, 500); // _xActionReturn holds number of transactions serviced; should be 2 
+            // The 500 ms timeout applies to the whole write-then-read pair. Fewer than the 3 bytes
+            // of the pair (-1 on an exception) counts as failure, so stale buffer bytes are never
+            // scaled.
+            _xActionReturn = Execute(_xActions2946, 500); // _xActionReturn holds number of bytes moved; should be 3
             // Voltage calculation
-            if (_xActionReturn == 0)
+            if (_xActionReturn < 3)
             {
             }
             else
@@ -227,7 +227,7 @@ namespace HWModules
             // Current (Delta) Calculation
             _xActions2946[0] = CreateWriteTransaction(LTC2946_DELTA_SENSE_MSB_REG); // The second instruction is a write of the lead address for the Delta Sense Register prior to the read
             _xActionReturn = Execute(_xActions2946, 500);          // Execute the transactions (two this time as before)
-            if (_xActionReturn == 0)
+            if (_xActionReturn < 3)
             {
             }
             else
@@ -250,7 +250,7 @@ namespace HWModules
             _xActionReturn = Execute(_xActions2946, 500);
             // Returns 0xFF when the transfer fails. 0xFF is also a value the register can really
             // hold, so it cannot tell a failed read apart from a real one.
-            return _xActionReturn == 0 ? (byte)0xFF : registerByte[0];
+            return _xActionReturn < 2 ? (byte)0xFF : registerByte[0];
         }
 
         /// <summary>
@@ -271,12 +271,13 @@ namespace HWModules
             registerBytes2[0] = LTC2946_CONTROLA_REGISTER[0];
             registerBytes2[1] = newValue;
             _wt = CreateWriteTransaction(registerBytes2);
-            // The read that follows the write is done without resending the register address. The
-            // value is considered confirmed only if the byte read back equals the value written.
+            // The register address is sent again before the read, as the write moved the pointer
+            // on. The value is considered confirmed only if the byte read back equals the value
+            // written.
             _rt = CreateReadTransaction(registerByte);
-            _xActions2946 = new I2CDevice.I2CTransaction[] { _wt, _rt };
+            _xActions2946 = new I2CDevice.I2CTransaction[] { _wt, CreateWriteTransaction(LTC2946_CONTROLA_REGISTER), _rt };
             _xActionReturn = Execute(_xActions2946, 500);
-            if (_xActionReturn == 0)
+            if (_xActionReturn < 4)
             {
             }
             else

@@ -132,13 +132,11 @@ namespace HWModules
                     messageIndex++;
                 }
 
-                if (this.CheckForOverrun())
-                {
-                    break;
-                }
+                // An overrun drops the partial message; parsing goes on with the next byte.
+                this.CheckForOverrun();
             }
 
-            // if we've bailed early with a non-zero bytesToRead
+            // if more bytes arrived meanwhile
             // call data-received handler again since we're probably
             // not getting a data receieved interrupt
             if (BytesToRead != 0)
@@ -174,13 +172,11 @@ namespace HWModules
                     }
                 }
 
-                if (this.CheckForOverrun())
-                {
-                    break;
-                }
+                // An overrun drops the partial message; parsing goes on with the next byte.
+                this.CheckForOverrun();
             }
 
-            // if we've bailed early with a non-zero bytesToRead
+            // if more bytes arrived meanwhile
             // call data-received handler again since we're probably
             // not getting a data receieved interrupt
             if (BytesToRead != 0)
@@ -224,6 +220,7 @@ namespace HWModules
             catch
             {
                 LogReadError();
+                this.bytesToRead = 0;
             }
         }
 

@@ -91,20 +91,24 @@ namespace HWModules
         private void Dispose(bool fDisposing)
         {
             // A second call returns at once. The finally block marks this instance disposed even
-            // on the early returns below.
+            // on the early returns below. The shared count and device are changed under the
+            // static lock, which every instance takes.
             if (_isDiposed) return;
-            try
+            lock (_executelock)
             {
-                if (_instanceCount <= 0) return;
-                _instanceCount--;
-                if (_instanceCount != 0) return;
-                if (G400I2C == null) return;
-                G400I2C.Dispose();
-                G400I2C = null;
-            }
-            finally
-            {
-                _isDiposed = true;
+                try
+                {
+                    if (_instanceCount <= 0) return;
+                    _instanceCount--;
+                    if (_instanceCount != 0) return;
+                    if (G400I2C == null) return;
+                    G400I2C.Dispose();
+                    G400I2C = null;
+                }
+                finally
+                {
+                    _isDiposed = true;
+                }
             }
         }
 

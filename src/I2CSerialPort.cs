@@ -280,8 +280,10 @@ namespace HWModules
 
             lock (_rwLock)
             {
-                // Bytes are always taken from the front of _inBuff. The remaining bytes are then
-                // shifted down so that unread data starts at index 0 again.
+                // At most the buffered bytes are taken, always from the front of _inBuff. The
+                // remaining bytes are then shifted down so that unread data starts at index 0 again.
+                if (count > BytesToRead)
+                    count = BytesToRead;
                 Array.Copy(_inBuff, 0, buffer, offset, count);
                 BytesToRead -= count;
 
@@ -323,10 +325,12 @@ namespace HWModules
 
         public void WriteByte(byte value)
         {
-            // The shared one-byte _outBuff is written outside the lock. Two concurrent WriteByte
-            // calls can overwrite each other's byte before it is sent.
-            _outBuff[0] = value;
-            Write(_outBuff, 0, 1);
+            // The shared one-byte _outBuff is filled and sent under the lock.
+            lock (_rwLock)
+            {
+                _outBuff[0] = value;
+                Write(_outBuff, 0, 1);
+            }
         }
 
         public void Flush()

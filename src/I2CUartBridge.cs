@@ -683,8 +683,10 @@ namespace HWModules
 
         /// <summary>
         /// Each byte is sent as its own I2C write to THR. offset + nb must not exceed
-        /// sndstr.Length, or indexing throws. A zero or negative nb sends nothing.
+        /// sndstr.Length, or indexing throws. A zero or negative nb sends nothing. Synchronized like
+        /// FifoRead, as both use the shared RegisterNum buffer.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int i2cprint(byte[] sndstr, int nb, int offset = 0)
         {
             for (int i = 0; i < nb; i++)

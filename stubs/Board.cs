@@ -190,6 +190,7 @@ namespace Stubs
                         break;
                     moved += transaction.Buffer.Length;
                 }
+                chip.Stop();
             }
             return moved;
         }

@@ -15,5 +15,10 @@ namespace Stubs
 
         /// <summary>A read transaction fills the buffer; false is a NACK.</summary>
         public abstract bool Read(byte[] buffer);
+
+        /// <summary>The STOP that ends each Execute addressed to the chip.</summary>
+        public virtual void Stop()
+        {
+        }
     }
 }

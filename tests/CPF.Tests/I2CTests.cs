@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -65,28 +66,52 @@ namespace CPF.Tests
             Assert.Contains("Pump Under Voltage Error", FloatFixture.EngRows(mark));
         }
 
+        /// <summary>Each reading is the conversion its own command started, not the one before.</summary>
         [Fact]
         public void BellowsPositionFollowsTheBellows()
         {
-            double before = Board.Float.BellowsPosition;
-            double position = BuoyancyEngine.Instance.getBellowsPositionStringPot();
-            double after = Board.Float.BellowsPosition;
-
-            Assert.InRange(position, Math.Min(before, after) - 0.1, Math.Max(before, after) + 0.1);
+            double position = Board.Float.BellowsPosition;
+            try
+            {
+                Board.Float.BellowsPosition = 120;
+                Assert.Equal(120, BuoyancyEngine.Instance.getBellowsPositionStringPot(), 1);
+                Board.Float.BellowsPosition = 200;
+                Assert.Equal(200, BuoyancyEngine.Instance.getBellowsPositionStringPot(), 1);
+            }
+            finally
+            {
+                Board.Float.BellowsPosition = position;
+                Board.Float.Pressure = 0;
+            }
         }
 
         [Fact]
         public void BellowsReadingFailsOffTheBusAndKeepsTheLastPosition()
         {
-            double last = BuoyancyEngine.Instance.getBellowsPositionStringPot();
+            BuoyancyEngine engine = BuoyancyEngine.Instance;
+            double last = engine.getBellowsPositionStringPot();
             MotherBoard.Instance.DisableI2CPort(6);
             try
             {
-                Assert.Equal(last, BuoyancyEngine.Instance.getBellowsPositionStringPot());
+                Assert.Equal(last, engine.getBellowsPositionStringPot());
+                Assert.Equal(last, engine.getBellowsPositionMTS());
             }
             finally
             {
                 MotherBoard.Instance.EnableI2CPort(6);
+            }
+
+            // The command is taken, but the conversion outlasts the wait and the read goes unanswered.
+            Board.BellowsAdc.ConversionMilliseconds = 400;
+            int mark = FloatFixture.EngMark();
+            try
+            {
+                Assert.Equal(last, engine.getBellowsPositionStringPot());
+                Assert.Contains("Error executing 2485 Transaction = 0", FloatFixture.EngRows(mark));
+            }
+            finally
+            {
+                Board.BellowsAdc.ConversionMilliseconds = 150;
             }
         }
 
@@ -98,17 +123,24 @@ namespace CPF.Tests
             FieldInfo lastPoll = typeof(gpsUBlox).GetField("gpsTryTime", BindingFlags.NonPublic | BindingFlags.Static);
             Action age = () => lastPoll.SetValue(null, DateTime.Now - TimeSpan.FromSeconds(31));
             int satellites = Board.Gps.Satellites;
-            Board.Gps.PollsToFirstFix = 1;
+            // A receiver started afresh has its fix on the second poll.
+            gps.powerDown();
+            Thread.Sleep(200);
             gps.powerUp();
+            Thread.Sleep(200);
             try
             {
                 age();
+                Assert.Equal(-1, gps.getGPSPosition(2));
+                age();
                 Assert.True(gps.getGPSPosition(2) >= 4);
 
-                // An unpowered receiver does not answer: the old fix must not count again.
+                // An unpowered receiver does not answer: the old fix must not count again, and the
+                // try before that fix does not count against this request.
                 gps.powerDown();
                 age();
                 Assert.Equal(-1, gps.getGPSPosition(2));
+                Assert.Equal(0, gps.getGPSPosition(2));
 
                 gps.powerUp();
                 Board.Gps.Satellites = 2;
@@ -207,6 +239,9 @@ namespace CPF.Tests
             ExarUart port = new ExarUart("COM9 test", null, "COM9", 38400, Parity.None, 8, StopBits.One, 500, 20, false, 0);
             Assert.True(port.Open());
             Assert.InRange(Board.Bridges[2].Baud, 38400 * 0.95, 38400 * 1.05);
+            // A read asks for more than has arrived: it takes what there is, here nothing.
+            Assert.Equal(0, port.Read(new byte[16], 0, 16));
+            Assert.Equal(0, port.BytesToRead);
 
             port.Close();
             Assert.False(port.IsOpen);
