@@ -296,9 +296,9 @@ namespace HWModules
                 sbTemp.Clear();
                 sbTemp.Append("Inner bellows exceeds upper limit, decreasing bellows position");
                 EngrLogger.writeToColumns(new object[]{sbTemp});
-                // A new jog is skipped while the opposite-direction flag is set. This stops
+                // A new jog is skipped while the pump already runs this way. This stops
                 // repeated calls from re-sending the same direction.
-                if (!decreasingBuoyancy)
+                if (!increasingBuoyancy)
                     increaseBuoyancy(moveBellowsInsideLimitsJV);
                 return 0;
             }
@@ -307,7 +307,7 @@ namespace HWModules
                 sbTemp.Clear();
                 sbTemp.Append("Inner bellows below lower limit, increasing bellows position");
                 EngrLogger.writeToColumns(new object[]{sbTemp});
-                if (!increasingBuoyancy)
+                if (!decreasingBuoyancy)
                     decreaseBuoyancy(moveBellowsInsideLimitsJV);
                 return 0;
             }

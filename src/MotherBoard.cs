@@ -293,9 +293,8 @@ namespace HWModules
       // Pump fault is active low, level-triggered, with no glitch filter.
       PUMP_FLT = new InterruptPort((Cpu.Pin)84, false, Port.ResistorMode.PullUp, Port.InterruptMode.InterruptEdgeLevelLow);                                  //85
 
-      // Only logs the fault and re-arms the line. PUMP_ENA keeps whatever state it had. If the
-      // fault line stays low, this handler fires again after every clear.
-      PUMP_FLT.OnInterrupt += delegate(uint x, uint y, DateTime z) { EngrLogger.Comment("Pump Unit Faulted"); PUMP_FLT.ClearInterrupt(); };
+      // Logs the fault, disables the faulted pump unit, which releases the line, and re-arms it.
+      PUMP_FLT.OnInterrupt += delegate(uint x, uint y, DateTime z) { EngrLogger.Comment("Pump Unit Faulted"); PUMP_ENA.Write(false); PUMP_FLT.ClearInterrupt(); };
     }
 
     private static void InitI2CEnableLines()

@@ -94,11 +94,13 @@ namespace Stubs
             }
         }
 
-        /// <summary>The firmware drives an output pin.</summary>
+        /// <summary>The firmware drives an output pin. A disabled pump unit releases its fault line.</summary>
         public static void Drive(int pin, bool level)
         {
             lock (sync)
                 levels[pin] = level;
+            if (pin == PumpEnablePin && !level)
+                SetInput(PumpFaultPin, true);
         }
 
         /// <summary>A device or a test changes an input pin; its interrupt ports see the change.</summary>

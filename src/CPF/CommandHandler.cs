@@ -88,7 +88,8 @@ namespace CPF
                 return 1;
             }
 
-            // One try is counted each time the retry period has elapsed since the first send.
+            // One try is counted, and the command resent, each time the retry period has elapsed
+            // since the last send.
             if (DateTime.Now - CRStartTime > currentCR.retryPeriod)
             {
                 numTrys++;
@@ -108,6 +109,8 @@ namespace CPF
                     Array.Clear(parsedResponse, 0, parsedResponse.Length);
                     return -1;
                 }
+                baseIOPort.Write(currentCR.command, 0, currentCR.command.Length);
+                CRStartTime = DateTime.Now;
             }
             return 0;
         }

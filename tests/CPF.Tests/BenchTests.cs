@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using HWModules;
 using Stubs;
@@ -80,6 +82,16 @@ namespace CPF.Tests
             engine.stopMotorAndCloseValve();
             Assert.False(engine.isValveOpen());
 
+            // Past a limit with the pump still running outward, the bellows is turned back.
+            Board.Float.BellowsPosition = 260;
+            engine.decreaseBuoyancy(30000);
+            Assert.True(FloatFixture.WaitFor(() => engine.moveBellowsInsideLimits() == 1, 20));
+            Board.Float.BellowsPosition = 80;
+            engine.increaseBuoyancy(30000);
+            Assert.True(FloatFixture.WaitFor(() => engine.moveBellowsInsideLimits() == 1, 20));
+            Assert.InRange(Board.Float.BellowsPosition, 86, 249);
+            engine.stopMotorAndCloseValve();
+
             // Ten readings on the way out, ten on the way back.
             Board.Float.BellowsPosition = 150;
             int mark = FloatFixture.EngMark();
@@ -136,13 +148,63 @@ namespace CPF.Tests
                 Assert.True(FloatFixture.WaitFor(() => board.Ldr0Pushed, 5));
                 Assert.Contains("LDR0 Button Pushed", FloatFixture.EngRows(mark));
 
-                Board.Pulse(Board.PumpFaultPin);
-                Assert.True(FloatFixture.WaitFor(() => FloatFixture.EngRows(mark).Contains("Pump Unit Faulted"), 5));
+                // A pump fault that stays is reported once: the faulted pump unit is disabled.
+                board.EnablePump();
+                Board.SetInput(Board.PumpFaultPin, false);
+                Assert.True(FloatFixture.WaitFor(() => !Board.Level(Board.PumpEnablePin), 5));
+                Thread.Sleep(500);
+                Assert.Single(Regex.Matches(FloatFixture.EngRows(mark), "Pump Unit Faulted"));
             }
             finally
             {
+                Board.SetInput(Board.PumpFaultPin, true);
                 board.EnableChannelPower(5);
             }
+        }
+
+        /// <summary>A command handler on the modem's port. It parses no replies, so its commands go
+        /// unanswered.</summary>
+        private sealed class UnansweredCommands : CommandHandler
+        {
+            public UnansweredCommands()
+                : base(IridiumModem1.Instance.IOPort)
+            {
+            }
+
+            protected override void defineCommandResponses()
+            {
+            }
+        }
+
+        [Fact]
+        public void UnansweredCommandIsResentEachRetryPeriodThenGivenUp()
+        {
+            CommandHandler.CommandResponse at = new CommandHandler.CommandResponse
+            {
+                command = Encoding.ASCII.GetBytes("AT\r"),
+                response = Encoding.ASCII.GetBytes("OK"),
+                maxRetries = 2,
+                retryPeriod = TimeSpan.FromMilliseconds(500)
+            };
+            UnansweredCommands handler = new UnansweredCommands();
+            MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.IridiumChannel);
+            int mark = FloatFixture.EngMark();
+            DateTime start = DateTime.Now;
+            int result;
+            try
+            {
+                while ((result = handler.sendCommand(at, true)) == 0)
+                    Thread.Sleep(50);
+                Thread.Sleep(300);
+            }
+            finally
+            {
+                MotherBoard.Instance.DisableChannelPower(MotherBoard.ChannelNames.IridiumChannel);
+            }
+            Assert.Equal(-1, result);
+            Assert.True(DateTime.Now - start > TimeSpan.FromMilliseconds(1500));
+            // The modem echoed the first send and both resends.
+            Assert.Equal(3, Regex.Matches(FloatFixture.EngRows(mark), "A3LA Message\t+AT \r\n").Count);
         }
 
         [Fact]
