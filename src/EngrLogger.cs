@@ -54,9 +54,6 @@ namespace HWModules
         // build column headers
         private static StringBuilder sbPrefix = new StringBuilder(4096);
 
-        // lock for writing to the .eng file
-        private static object loggerLock = new object();
-
         // global specifier to test for SD card existence
         private static bool SDMounted = false;
 
@@ -659,12 +656,9 @@ namespace HWModules
                 // The header is written after a one-second delay. Rows logged meanwhile wait for
                 // the lock this method holds, so they follow the header.
                 Thread.Sleep(1000);
-                lock (loggerLock)
-                {
-                    // The byte count written is columnNames.Length, which is in characters. That
-                    // matches the UTF-8 length only while every header name is ASCII.
-                    engrLogFile.Write(Encoding.UTF8.GetBytes(columnNames.ToString()), 0, columnNames.Length);
-                }
+                // The byte count written is columnNames.Length, which is in characters. That
+                // matches the UTF-8 length only while every header name is ASCII.
+                engrLogFile.Write(Encoding.UTF8.GetBytes(columnNames.ToString()), 0, columnNames.Length);
                 SendConsoleLine(columnNames);
                 Debug.Print(columnNames.ToString());
             }
