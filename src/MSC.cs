@@ -73,7 +73,7 @@ namespace HWModules
         private static readonly byte[] CmdSpectra = { 0x53, 0x50, 0x45, 0x43, 0x54, 0x52, 0x41 };
         private static readonly byte[] CmdOff = { 0x4F, 0x46, 0x46 };
         private static readonly byte[] CmdInit = { 0x49, 0x4E, 0x49, 0x54 };
-        private static readonly byte[] CR = { 0x0A };
+        private static readonly byte[] LF = { ASCII.LF };
         #endregion
 
         #region MessageFormats
@@ -157,7 +157,7 @@ namespace HWModules
         private short _sampleSequence;
         private short _initSequence;
         private short _remainingAttempts;
-        private SampleMode bw=SampleMode.NoSensor;
+        private SampleMode _currentMode=SampleMode.NoSensor;
         private DateTime _timeLastSeqSuccess;
 
         // Command expectation
@@ -263,7 +263,7 @@ namespace HWModules
         /// </summary>
         private ResponseCmd GetResponseCmd(byte[] inBytes)
         {
-            if (inBytes[3] == 0x0D) return ResponseCmd.NoCmd;
+            if (inBytes[3] == ASCII.CR) return ResponseCmd.NoCmd;
             if (Utils.CompareArray(inBytes, 4, CmdSpectra, 0, CmdSpectra.Length)) return ResponseCmd.Spectra;
             if (Utils.CompareArray(inBytes, 4, CmdMode, 0, CmdMode.Length)) return ResponseCmd.Mode;
             if (Utils.CompareArray(inBytes, 4, CmdBake, 0, CmdBake.Length)) return ResponseCmd.Bake;
@@ -718,8 +718,7 @@ namespace HWModules
                     {
                         if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
                         {
-                            uint time = uint.Parse(UtfString(_parseBuff));
-                            if ((time == _rtcPosixTime))
+                            if (uint.Parse(UtfString(_parseBuff)) == _rtcPosixTime)
                                 return true;
                         }
                     }
@@ -1105,11 +1104,11 @@ namespace HWModules
         {
             set
             {
-                bw = value;
+                _currentMode = value;
             }
             get
             {
-                return bw;
+                return _currentMode;
             }
         }
 
@@ -1197,7 +1196,7 @@ namespace HWModules
 
         private void AddComma()
         {
-            _outBytes[_outLength++] = Convert.ToByte(',');
+            _outBytes[_outLength++] = comma;
         }
 
         private void AddField(short value)
@@ -1302,7 +1301,7 @@ namespace HWModules
                     _pHandN3ModeNum = 0;
 
                 // Any sub-result other than 0 or 1 breaks out to the failure path below.
-                int isusResult;
+                int result;
                 switch (_pHandN3ModeNum)
                 {
                     case 0:
@@ -1310,18 +1309,18 @@ namespace HWModules
                         _pHandN3ModeNum++;
                         goto case 1;
                     case 1:
-                        isusResult = SequenceSendCtdValues();
-                        if (isusResult == 0)
-                            return isusResult;
-                        if (isusResult != 1)
+                        result = SequenceSendCtdValues();
+                        if (result == 0)
+                            return result;
+                        if (result != 1)
                             break;
                         _pHandN3ModeNum++;
                         goto case 2;
                     case 2:
-                        isusResult = SequenceSample(SampleMode.ISUS);
-                        if (isusResult == 0)
-                            return isusResult;
-                        if (isusResult != 1)
+                        result = SequenceSample(SampleMode.ISUS);
+                        if (result == 0)
+                            return result;
+                        if (result != 1)
                             break;
                         _pHandN3ModeNum++;
                         goto case 3;
@@ -1330,10 +1329,10 @@ namespace HWModules
                         _pHandN3ModeNum++;
                         goto case 4;
                     case 4:
-                        isusResult = SequenceSample(SampleMode.DuraFET);
-                        if (isusResult == 0)
-                            return isusResult;
-                        if (isusResult != 1)
+                        result = SequenceSample(SampleMode.DuraFET);
+                        if (result == 0)
+                            return result;
+                        if (result != 1)
                             break;
                         _pHandN3ModeNum++;
                         goto case 5;
