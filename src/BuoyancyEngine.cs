@@ -101,12 +101,12 @@ namespace HWModules
             /// every call, but p1..p5 are only recomputed in calcPIDConstants.
             /// </summary>
             public static double h = 3;
-            public static double den = 100 + 2 * h * 10 + 2 * h * h;
-            public static double p1 = 100 / den;
+            public static double den = Tf * Tf + 2 * h * Tf + 2 * h * h;
+            public static double p1 = Tf * Tf / den;
             public static double p2 = 2 * h * h / den;
             public static double p3 = (K * h) / Ti;
-            public static double p4 = 800 / h;
-            public static double p5 = h / 100;
+            public static double p4 = K * Td / h;
+            public static double p5 = h / Tt;
             public static double I = 0;
             public static double y1 = 0;
             public static double y2 = 0;
@@ -183,7 +183,7 @@ namespace HWModules
             {
                 // Flipping the sign bit turns the ADC's offset-binary code into a two's complement
                 // value. A raw code of 0x80000000 becomes 0, which is mid-scale.
-                rawValue = (int)(rawValue ^ Int32.MinValue);                                //convert to 2's complement for true value
+                rawValue = rawValue ^ Int32.MinValue;                                //convert to 2's complement for true value
                 convertedReading = (float)rawValue;                             //convert to decimal float
                 // At mid-scale the voltage is 2.5 V, giving (2.5 − 0.1) × 52.104 ≈ 125.0 mm.
                 voltage = 2.5 + 5 * convertedReading / Math.Pow(2, 31);
@@ -210,7 +210,7 @@ namespace HWModules
 
             if (rawValue != Int32.MaxValue)
             {
-                rawValue = (int)(rawValue ^ Int32.MinValue);                                //convert to 2's complement for true value
+                rawValue = rawValue ^ Int32.MinValue;                                //convert to 2's complement for true value
                 convertedReading = (float)rawValue;                             //convert to decimal float
                 // Here mid-scale gives 0 V, so the position is (0 + 2.5) × 100 = 250 mm. Full
                 // negative scale gives 0 mm.
@@ -433,12 +433,12 @@ namespace HWModules
 
             PlatVel.h = 3000.0;
 
-            PlatVel.den = 100 + 2 * PlatVel.h * 10 + 2 * PlatVel.h * PlatVel.h;
-            PlatVel.p1 = 100 / PlatVel.den;
+            PlatVel.den = PlatVel.Tf * PlatVel.Tf + 2 * PlatVel.h * PlatVel.Tf + 2 * PlatVel.h * PlatVel.h;
+            PlatVel.p1 = PlatVel.Tf * PlatVel.Tf / PlatVel.den;
             PlatVel.p2 = 2 * PlatVel.h * PlatVel.h / PlatVel.den;
             PlatVel.p3 = (PlatVel.K * PlatVel.h) / PlatVel.Ti;
-            PlatVel.p4 = 800 / PlatVel.h;
-            PlatVel.p5 = PlatVel.h / 100;
+            PlatVel.p4 = PlatVel.K * PlatVel.Td / PlatVel.h;
+            PlatVel.p5 = PlatVel.h / PlatVel.Tt;
 
             resetPVPID();
 
@@ -464,7 +464,7 @@ namespace HWModules
 
             //kP*(w[current Platform Velocity]-y)+((2B-1)*Wo - W0fancy[y2] - Platformvelo) + I
             //2B-1*setpoint = 0; (1*0.001)
-            PlatVel.v = PlatVel.K * (1 * velocitySetPoint - PlatVel.y1) - PlatVel.p4 * PlatVel.y2 + PlatVel.I;  
+            PlatVel.v = PlatVel.K * (PlatVel.B * velocitySetPoint - PlatVel.y1) - PlatVel.p4 * PlatVel.y2 + PlatVel.I;  
 
             //Input to the finner bag [takes out control effort vs. pump ability to provide that much - saturation limit]
             if (PlatVel.v < PlatVel.uLow)
@@ -478,7 +478,7 @@ namespace HWModules
             PlatVel.I = PlatVel.I + PlatVel.p3 * (velocitySetPoint - PlatVel.y1) + PlatVel.p5 * (PlatVel.u - PlatVel.v);
 
             // For example, u = 1.5 rev/s gives 12288 counts/s. The cast truncates toward zero.
-            PlatVel.uCPS = (int)(PlatVel.u * 8192); //convert rev/s to CPS
+            PlatVel.uCPS = (int)(PlatVel.u * COUNTSperREV); //convert rev/s to CPS
 
             // A zero command goes through increaseBuoyancy, so it opens the valve and sends JV=0.
             if (PlatVel.uCPS >= 0)
@@ -583,7 +583,7 @@ namespace HWModules
              * controller.
              */
 
-            nextPumpSpeedCmd *= 8192; //convert Dual Lead rev/sec into counts/sec which is what the Elmo pump motor uses.
+            nextPumpSpeedCmd *= COUNTSperREV; //convert Dual Lead rev/sec into counts/sec which is what the Elmo pump motor uses.
 
             // For example, 10 rev/s becomes 81920 counts/s. The cast truncates the fraction.
             return (int)nextPumpSpeedCmd;
