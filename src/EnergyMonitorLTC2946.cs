@@ -68,8 +68,8 @@ namespace HWModules
                 SetCtlARegister(
                     RegCTLA.CHCFG_ALTVI,  // Alternate voltage and current measurement
                     RegCTLA.VOLT_ADIN,    // Use the ADIN pin for the voltage source
-                    RegCTLA.CHCFG_ALTVI,  // Offset calibration every conversion
-                    RegCTLA.CHCFG_ALTVI); // ADIN pin configured to GND
+                    RegCTLA.OFFSETCAL_EVERY,  // Offset calibration every conversion
+                    RegCTLA.ADINCFG_GND); // ADIN pin configured to GND
         }
 
         /// <summary>
@@ -215,10 +215,7 @@ namespace HWModules
             // scaled.
             _xActionReturn = Execute(_xActions2946, 500); // _xActionReturn holds number of bytes moved; should be 3
             // Voltage calculation
-            if (_xActionReturn < 3)
-            {
-            }
-            else
+            if (_xActionReturn >= 3)
             {
                 // With the pump scale of 0.025 V per count, bytes 0x43 and 0x50 give (0x43 << 4) |
                 // 0x5 = 1077 counts, which is 26.925 V.
@@ -227,10 +224,7 @@ namespace HWModules
             // Current (Delta) Calculation
             _xActions2946[0] = CreateWriteTransaction(LTC2946_DELTA_SENSE_MSB_REG); // The second instruction is a write of the lead address for the Delta Sense Register prior to the read
             _xActionReturn = Execute(_xActions2946, 500);          // Execute the transactions (two this time as before)
-            if (_xActionReturn < 3)
-            {
-            }
-            else
+            if (_xActionReturn >= 3)
             {
                 // With the pump scale of 5.0 mA per count, 200 counts give 1000 mA. The full
                 // 12-bit count of 4095 gives 20475 mA.
@@ -265,7 +259,7 @@ namespace HWModules
         {
             // Form a new byte with the passed crtla values.  Only data bytes need change when this byte replaces the 
             // byte in the write. The write includes the CTLA register lead address 
-            byte newValue = (byte)((byte)(((byte)((byte)chcfgCtla | (byte)voltCtla) | (byte)offsetCtla) | (byte)adinCtla));
+            byte newValue = (byte)((byte)chcfgCtla | (byte)voltCtla | (byte)offsetCtla | (byte)adinCtla);
             // The pump shares registerBytes2 with getVandI. Byte 0 is the register address and
             // byte 1 is the data, which matches the device's address-then-data write format.
             registerBytes2[0] = LTC2946_CONTROLA_REGISTER[0];
@@ -277,10 +271,7 @@ namespace HWModules
             _rt = CreateReadTransaction(registerByte);
             _xActions2946 = new I2CDevice.I2CTransaction[] { _wt, CreateWriteTransaction(LTC2946_CONTROLA_REGISTER), _rt };
             _xActionReturn = Execute(_xActions2946, 500);
-            if (_xActionReturn < 4)
-            {
-            }
-            else
+            if (_xActionReturn >= 4)
             {
                 if (registerByte[0] == newValue) return true;
             }

@@ -141,7 +141,7 @@ namespace HWModules
             AutoCtsEn = 0x80
         }
         [Flags]
-        private enum  RegESMR
+        private enum  RegEMSR
         {
             MaskFifoLevel = 0x03,
             FifoLvlRx = 0x00,
@@ -544,7 +544,7 @@ namespace HWModules
                     lcr |= RegLCR.WordLen7;
                     break;
                         case 8:
-                    lcr |= RegLCR.MaskWordLen;
+                    lcr |= RegLCR.WordLen8;
                     break;
 
                 default:
@@ -635,16 +635,16 @@ namespace HWModules
                 // FC reports how many bytes are waiting in the receive FIFO. Readings above 128
                 // are clamped to 128, and negative readings are treated as empty.
                 RegisterNum[0] = FC;
-                int temp = RegRead(RegisterNum); // fill level of the receive FIFO
+                int fifoLevel = RegRead(RegisterNum); // fill level of the receive FIFO
 
-                if (temp < 1) temp = 0;
-                if (temp > 128) temp = 128;
+                if (fifoLevel < 1) fifoLevel = 0;
+                if (fifoLevel > 128) fifoLevel = 128;
 
 
-                for (int i = 0; i < temp; i++)
+                for (int i = 0; i < fifoLevel; i++)
                 {
                     // get what is now in RHR
-                    RegisterNum[0] = THR;
+                    RegisterNum[0] = RHR;
                     // One slot of rtstr is always left unused. Once nb reaches Length-1, further
                     // bytes are still read from the chip, so the FIFO keeps draining, but they are
                     // dropped. A one-byte buffer therefore never receives data.
@@ -663,11 +663,11 @@ namespace HWModules
 
 
 
-                if (temp <= 0) poll++;
+                if (fifoLevel <= 0) poll++;
 
                 // The outer loop repeats while a pass finds bytes in the FIFO and ends on the
                 // first pass that finds none.
-                if (temp > 0 && poll < 3)
+                if (fifoLevel > 0 && poll < 3)
                     ex = true;
                 else
                 {

@@ -78,15 +78,15 @@ namespace HWModules
                     // Fixed offsets into the reply, where index 0 is the first byte after the
                     // dropped bytes; hhmmss sits at 7..12 and ddmmyy at 17..22. A reply with a
                     // different layout gives wrong digits or an index exception.
-                    int hr = (int)(pubx04ReturnSB[7] - '0') * 10 + (int)(pubx04ReturnSB[8] - '0');
-                    int min = (int)(pubx04ReturnSB[9] - '0') * 10 + (int)(pubx04ReturnSB[10] - '0');
-                    int sec = (int)(pubx04ReturnSB[11] - '0') * 10 + (int)(pubx04ReturnSB[12] - '0');
+                    int hr = (pubx04ReturnSB[7] - '0') * 10 + (pubx04ReturnSB[8] - '0');
+                    int min = (pubx04ReturnSB[9] - '0') * 10 + (pubx04ReturnSB[10] - '0');
+                    int sec = (pubx04ReturnSB[11] - '0') * 10 + (pubx04ReturnSB[12] - '0');
 
-                    int dayOfMon = (int)(pubx04ReturnSB[17] - '0') * 10 + (int)(pubx04ReturnSB[18] - '0');
-                    int mon = (int)(pubx04ReturnSB[19] - '0') * 10 + (int)(pubx04ReturnSB[20] - '0');
+                    int dayOfMon = (pubx04ReturnSB[17] - '0') * 10 + (pubx04ReturnSB[18] - '0');
+                    int mon = (pubx04ReturnSB[19] - '0') * 10 + (pubx04ReturnSB[20] - '0');
                     // Only two year digits are sent, so 2000 is added; for example "19" gives
                     // 2019.
-                    int year = 2000 + (int)(pubx04ReturnSB[21] - '0') * 10 + (int)(pubx04ReturnSB[22] - '0');
+                    int year = 2000 + (pubx04ReturnSB[21] - '0') * 10 + (pubx04ReturnSB[22] - '0');
 
                     // An earlier year is taken as the receiver having no valid date yet, so the
                     // RTC is used as the time source instead.
@@ -110,7 +110,6 @@ namespace HWModules
                         // be about zero.
                         GPSminusRTCTimeSpan = pubx04DateTime - RealTimeClock.GetDateTime();
                         RealTimeClock.SetDateTime(pubx04DateTime);
-                        var rtcDT = RealTimeClock.GetDateTime();
 						sbTemp.Clear();
 						sbTemp.Append(DateTime.Now.ToString("yyyy-MMM-ddTHH:mm:ssZ"));
 						sbTemp.Append('\t');
@@ -503,7 +502,7 @@ namespace HWModules
                 {
                     // The count is two bytes, high byte first; for example 0x01,0x2C gives 256 +
                     // 44 = 300 bytes waiting.
-                    byteCount = 256 * (int)numBytesValue[0] + (int)numBytesValue[1];
+                    byteCount = 256 * numBytesValue[0] + numBytesValue[1];
                     // A count of 0xFFFF is treated like zero and retried, so only 1 to 65534 ends
                     // the loop.
                     if (byteCount > 0 && byteCount < 0xffff) //was getting 65535 instead of 0 sometimes = bug in firmware
