@@ -38,7 +38,7 @@ namespace HWModules
         static readonly byte[] a3laK0 = UTF8Encoding.UTF8.GetBytes("AT&K0\r");
         private static readonly StringBuilder sbTemp = new StringBuilder(2000);
 
-        static byte[] baCR = { 13 };
+        static byte[] baCR = { ASCII.CR };
         private StringBuilder sbdwtMsg = new StringBuilder(2000);
         static readonly byte[] baSBDWT = UTF8Encoding.UTF8.GetBytes("AT+SBDWT\r");
    
@@ -183,7 +183,7 @@ namespace HWModules
         {
             // Call the NativeUART constructor without an input buffer, overriding the input thread
             IOPort = new NativeUART(id, new ProcessMessage(processMessage), portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout,
-                useSTX, STX, 10);
+                useSTX, STX, ASCII.LF);
         }
 
         public NAL_A3LAR()
@@ -322,7 +322,7 @@ namespace HWModules
         {
             WriteArray(a3laGSN);
             // An extra CR follows the command's own "\r".
-            IOPort.WriteByte(13);
+            IOPort.WriteByte(ASCII.CR);
             return 1;
         }
 
@@ -515,8 +515,8 @@ namespace HWModules
             WriteArray(baATD);
             WriteArray(baNumber);
             
-            if (baNumber[baNumber.Length - 1] != 13)
-                IOPort.WriteByte(13);
+            if (baNumber[baNumber.Length - 1] != ASCII.CR)
+                IOPort.WriteByte(ASCII.CR);
 
             return returnCode;
         }
@@ -861,7 +861,6 @@ namespace HWModules
         private IridiumModem1()
             : base("IridiumModem1", "COM3", 19200, Parity.None, 8, StopBits.One, 5000, 20, false, 0)
         {
-            MotherBoard mb = MotherBoard.Instance;
         }
 
         public static IridiumModem1 Instance

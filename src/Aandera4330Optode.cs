@@ -109,7 +109,7 @@ namespace HWModules
         public Aandera4330Optode(string id, string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits, int readTimeout, int writeTimeout, bool useSTX, byte STX)
         {
             // Replies come back through processMessage, not as return values of the send methods.
-            IOPort = new NativeUART(id, new ProcessMessage(this.processMessage), portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, 10);
+            IOPort = new NativeUART(id, new ProcessMessage(this.processMessage), portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, ASCII.LF);
         }
 
         /// <summary>

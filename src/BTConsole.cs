@@ -30,7 +30,7 @@ namespace HWModules
         private BTConsole()
         {
             //              param 2 = message processor(MessageProcessor)
-            IOPort = new HWModules.NativeUART("BTconsole", new SWModules.ProcessMessage(this.processMessage), "COM4", 115200, Parity.None, 8, StopBits.One, 5000, 20, true, 36, 10);
+            IOPort = new HWModules.NativeUART("BTconsole", new SWModules.ProcessMessage(this.processMessage), "COM4", 115200, Parity.None, 8, StopBits.One, 5000, 20, true, STX, ETX);
         }
 
         public static HWModules.BTConsole Instance
@@ -103,7 +103,7 @@ namespace HWModules
         private static StringBuilder sbCommand = new StringBuilder(64);
         private static StringBuilder sbInBytes = new StringBuilder(256);
         private static byte[] commandBytes = new byte[64];
-        private static readonly byte[] LF = new byte[1] { 13 };
+        private static readonly byte[] CR = new byte[1] { ASCII.CR };
         private static readonly byte[] dollarSign = new byte[1] { 36 };
         private static byte[] sbdwtByteArray = new byte[1024];
         private static byte[] sbdwtHeader = new byte[9] {0x41, 0x54, 0x2b, 0x53, 0x42, 0x44, 0x57, 0x54, 0x3d};
@@ -137,7 +137,7 @@ namespace HWModules
                     {
                         if (Utils.getField(inBytes, (byte)';', i, ref commandBytes) > 0)
                         {
-                            Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
+                            Array.Copy(CR, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
                             sbCommand.Append(Encoding.UTF8.GetChars(commandBytes));
                         }
                         else
@@ -193,13 +193,13 @@ namespace HWModules
             int valueToken = -1;
             double consoleArg = -1.0;
 
-            if (Array.IndexOf(consoleCommandMessage, (byte)13) >= 0)   // \R = 13
+            if (Array.IndexOf(consoleCommandMessage, ASCII.CR) >= 0)   // \R = 13
             {
                 BTSend = true;
 
                 sbTemp.Clear();
                 sbTemp.Append("Processing Console Command: ");
-                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13)));
+                sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, ASCII.CR)));
                 EngrLogger.writeToColumns(sbTemp);
 
                 valueToken = Array.IndexOf(consoleCommandMessage, (byte)',');
@@ -215,7 +215,7 @@ namespace HWModules
                     sbTemp.Clear();
                     sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage,
                                 valueToken + 1,
-                                Array.IndexOf(consoleCommandMessage, (byte)13) - valueToken - 1));
+                                Array.IndexOf(consoleCommandMessage, ASCII.CR) - valueToken - 1));
 
                     try
                     {
@@ -229,7 +229,7 @@ namespace HWModules
                     {
                         sbTemp.Clear();
                         sbTemp.Append("Error parsing console command argument: ");
-                        sbTemp.Append((Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13) - 1)));
+                        sbTemp.Append((Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, ASCII.CR) - 1)));
                         EngrLogger.writeToColumns(sbTemp);
                         return;
                     }
@@ -316,7 +316,7 @@ namespace HWModules
                 else    // No value separator, just process the command
                 {
                     sbTemp.Clear();
-                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, (byte)13) - 1));
+                    sbTemp.Append(Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, ASCII.CR) - 1));
                     switch (sbTemp.ToString().ToUpper())
                     {
                         case "GETDIR":

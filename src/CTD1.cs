@@ -1,7 +1,7 @@
 namespace HWModules
 {
 	/// <summary>
-	/// Fixed to COM1 at 9600 baud, 8 data bits, no parity and one stop bit, with logging disabled.
+	/// Fixed to COM1 at 9600 baud, 8 data bits, no parity and one stop bit, without STX framing.
 	/// </summary>
 	public sealed class CTD1 : SBE41CTD
 	{
@@ -10,7 +10,7 @@ namespace HWModules
 		private static CTD1 instance;
 		
 		private CTD1() : base("CTD1", "COM1", 9600, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One, 5000,
-			20, /* logging */false, /* totalLogFileSize */0)
+			20, /* useSTX */false, /* STX */0)
 		{
 		}
 

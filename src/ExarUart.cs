@@ -56,7 +56,7 @@ namespace HWModules
             this.portNameSB.Append(portName);
             // This single QRecord is reused for every message, so each Enqueue call hands over the
             // same instance.
-            this.msgQEntry = new QRecord(512, processMessage);
+            this.msgQEntry = new QRecord((int)ArraySize.SMALL, processMessage);
 
             // Exactly one framing handler is attached, chosen by useSTX. _handlerAttached prevents
             // it from being subscribed twice.
@@ -241,7 +241,7 @@ namespace HWModules
                 copyLength = this.msgQEntry.byteArray.Length;
 
             Array.Copy(messageBytes, this.msgQEntry.byteArray, copyLength);
-            ((FIFOQueue)this.messageQ).Enqueue(this.msgQEntry);
+            this.messageQ.Enqueue(this.msgQEntry);
             
             this.messageIndex = 0;
             Array.Clear(messageBytes, 0, messageBytes.Length);

@@ -17,9 +17,6 @@ namespace HWModules
     /// </summary>
     public class NativeUART
     {
-        private const byte ETX1 = (byte)'\n';
-        private const byte ETX2 = (byte)'\r';
-
         /// <summary>
         /// Bytes taken from the port per read.
         /// </summary>
@@ -73,7 +70,7 @@ namespace HWModules
         /// </summary>
         public NativeUART(string id, ProcessMessage processMessage, string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits, int readTimeout, int writeTimeout, bool useSTX, byte STX, byte ETX)
             : this(id, processMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, ETX,
-                   (ETX == ETX1 || ETX == ETX2), (int)ArraySize.SMALL)
+                   (ETX == ASCII.LF || ETX == ASCII.CR), (int)ArraySize.SMALL)
         {
         }
 
@@ -82,7 +79,7 @@ namespace HWModules
         /// gives the record length.
         /// </summary>
         public NativeUART(string id, ProcessMessage processMessage, string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits, int readTimeout, int writeTimeout, bool useSTX, byte STX, ArraySize size)
-            : this(id, processMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, ETX1,
+            : this(id, processMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, ASCII.LF,
                    true, (int)size)
         {
         }
@@ -331,7 +328,7 @@ namespace HWModules
         private bool isEndByte(byte b)
         {
             if (_lineMode)
-                return (b == ETX1) || (b == ETX2);
+                return (b == ASCII.LF) || (b == ASCII.CR);
             return b == ETX;
         }
 
@@ -382,7 +379,7 @@ namespace HWModules
             this.msgQEntry.errorCode = 0;
             Array.Clear(this.msgQEntry.byteArray, 0, this.msgQEntry.byteArray.Length);
             Array.Copy(messageBytes, this.msgQEntry.byteArray, messageIndex);
-            ((FIFOQueue)this.messageQ).Enqueue(this.msgQEntry);
+            this.messageQ.Enqueue(this.msgQEntry);
 
             ClearMessage();
         }

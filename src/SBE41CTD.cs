@@ -467,7 +467,7 @@ namespace HWModules
         private void setPressureCutoff()
         {
             // Appends to a static builder, so the text sent grows with each call. init is the only
-            // caller shown.
+            // caller.
             pcutoff.Append(Convert.ToString(1));
             pcutoff.Append(CR);
             EngrLogger.writeToColumns(pcutoff.ToString());
@@ -840,9 +840,9 @@ namespace HWModules
             int len = inBytes.Length;
             for (int i = 0; i < len; i++)
             {
-                if ((inBytes[i] == (byte)ASCII.SPACE) ||
-                    (inBytes[i] == (byte)ASCII.LF) ||
-                    (inBytes[i] == (byte)ASCII.CR) ||
+                if ((inBytes[i] == ASCII.SPACE) ||
+                    (inBytes[i] == ASCII.LF) ||
+                    (inBytes[i] == ASCII.CR) ||
                     (inBytes[i] == (byte)'-') ||
                     (inBytes[i] == (byte)',') ||
                     (inBytes[i] == (byte)'.') ||
@@ -1327,7 +1327,7 @@ namespace HWModules
                         // Ticks are 100 ns, so dividing by 1e7 gives seconds. Example: 30,000,000
                         // ticks is 3.0 s. The regression and the back-filled history in
                         // LPFPressure both use seconds.
-                        lpfResults = LPFPressure(sbe41LPF.RawPressure, ((double)qRecord.timeStamp.Ticks/10000000d), false);
+                        lpfResults = LPFPressure(sbe41LPF.RawPressure, (qRecord.timeStamp.Ticks/10000000d), false);
 
                         if (SV.RunPVPID)
                         {

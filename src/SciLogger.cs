@@ -293,7 +293,7 @@ namespace HWModules
 		static bool sampleMe(Instrument instr, int instrList)
 		{
 			// Return true if instrument value in list
-			if ((((int) Math.Pow(2.0, (double) (int) instr)) & instrList) > 0) return true;
+			if ((((int) Math.Pow(2.0, (int) instr)) & instrList) > 0) return true;
 			else return false;	// not on the list
 		}
 

@@ -94,7 +94,7 @@ namespace HWModules
                              byte STX)
         {
             // construct the IO serial port object
-            IOPort = new NativeUART(id, processMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, 10);
+            IOPort = new NativeUART(id, processMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, ASCII.LF);
         }
 
         /*!
