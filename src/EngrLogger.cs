@@ -213,7 +213,7 @@ namespace HWModules
             for (int i = 0; i < (int)ColumnNums.lastColumn; i++)
             {
                 columnNames.Append(columnName[i]);
-                columnNames.Append('\t');
+                columnNames.Append(token);
             }
             columnNames.Append("\r\n");
 

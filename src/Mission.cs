@@ -374,8 +374,8 @@ namespace HWModules
 
 
     /// <summary>
-    /// Groups one mission's fields into one object. Mission keeps an instance of it, but none of
-    /// the code shown fills or reads it.
+    /// Groups one mission's fields into one object. Mission keeps an instance of it, but nothing
+    /// fills or reads it.
     /// </summary>
     [Serializable()]
     public class FullMission

@@ -31,9 +31,9 @@ namespace SWModules
 
         private static StringBuilder sbTemp = new StringBuilder(128);
 
-        public ErrorHandler(int count, TimeSpan window, StringBuilder label, ErrorType type, CriticalErrorHandler handler)
+        public ErrorHandler(int maxCount, TimeSpan window, StringBuilder label, ErrorType type, CriticalErrorHandler handler)
         {
-            this.maxCount = count;
+            this.maxCount = maxCount;
             this.window = window;
             this.label = label;
             this.type = type;

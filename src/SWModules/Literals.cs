@@ -5,7 +5,7 @@ namespace SWModules
     /// </summary>
     public static class Literals
     {
-        public static readonly byte[] spaceBA = new byte[] { 0x20 };
-        public static readonly byte[] crlfBA = new byte[] { 0x0D, 0x0A };
+        public static readonly byte[] spaceBA = new byte[] { ASCII.SPACE };
+        public static readonly byte[] crlfBA = new byte[] { ASCII.CR, ASCII.LF };
     }
 }

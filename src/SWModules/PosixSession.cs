@@ -28,8 +28,6 @@ namespace SWModules
         /// </summary>
         private const int pollMilliseconds = 50;
 
-        private static readonly byte[] crlf = new byte[] { 0x0D, 0x0A };
-
         private readonly NativeUART port;
         private readonly byte[] readBytes = new byte[chunkSize];
         private readonly StringBuilder received = new StringBuilder(maxReceivedLength);
@@ -120,7 +118,7 @@ namespace SWModules
                 }
 
                 if (bSendExtraCRLF)
-                    port.Write(crlf, 0, crlf.Length);
+                    port.Write(Literals.crlfBA, 0, Literals.crlfBA.Length);
             }
             catch (Exception ex)
             {

@@ -8,9 +8,6 @@ namespace SWModules
     /// </summary>
     public static class Utils
     {
-        private const byte CR = 0x0D;
-        private const byte LF = 0x0A;
-
         private static readonly DateTime posixEpoch = new DateTime(1970, 1, 1, 0, 0, 0);
 
         /// <summary>
@@ -142,7 +139,7 @@ namespace SWModules
 
         private static bool isLineEnd(byte b)
         {
-            return (b == 0) || (b == CR) || (b == LF);
+            return (b == 0) || (b == ASCII.CR) || (b == ASCII.LF);
         }
 
         private static bool isLineEnd(char c)
