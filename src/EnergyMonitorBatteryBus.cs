@@ -19,7 +19,7 @@ namespace HWModules
         private static TimeSpan underVoltageErrorTS = new System.TimeSpan(10000, 0, 0);
         private static StringBuilder underVoltageLabel = new StringBuilder("Bat Bus Under Voltage Error");
 
-        private EnergyMonitorLTC2946 em = new EnergyMonitorLTC2946(new I2CDevice.Configuration(111, 400), EnergyMonitorLTC2946.VoltageSource.Vdd, 0.025, 0.5, 0);
+        private EnergyMonitorLTC2946 em = new EnergyMonitorLTC2946(new I2CDevice.Configuration(0x6f, 400), EnergyMonitorLTC2946.VoltageSource.Vdd, 0.025, 0.5, 0);
         private static EnergyMonitorLTC2946.EM_VandI emData;
 
         private EnergyMonitorBatteryBus()
