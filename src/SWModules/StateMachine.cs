@@ -80,7 +80,8 @@ namespace SWModules
             switch (SV.CurrentState)
             {
                 case CPFStates.FirstSurfacing:
-                    if (SV.SurfaceOpsGo)
+                    // A $GO typed during boot waits for the first CTD pressure, which seeds the filter.
+                    if (SV.SurfaceOpsGo && !double.IsNaN(SV.Pressure))
                     {
                         SV.SurfaceOpsGo = false;
                         SV.MissionStartTime = DateTime.Now;
