@@ -64,6 +64,8 @@ namespace CPF.Tests
             FloatFixture.Type("$PARKPRESSURE,10");
             FloatFixture.Type("$PARKTIME,1");
             FloatFixture.Type("$MAXPROFILES,1");
+            // As while the float boots: no CTD pressure yet when $GO comes; the descent waits for one.
+            SV.Pressure = double.NaN;
             FloatFixture.Type("$GO");
 
             Assert.True(FloatFixture.WaitFor(() => FloatFixture.EngRows(mark).Contains("Enqueueing File for Transfer"), 420), "no surfacing, state " + SV.CurrentState);
