@@ -1,7 +1,7 @@
 namespace SWModules
 {
     /// <summary>
-    /// Byte arrays of text used as separators in data written to files.
+    /// Byte arrays of text used as separators in data written to files and ports.
     /// </summary>
     public static class Literals
     {
