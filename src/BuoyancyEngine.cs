@@ -55,6 +55,11 @@ namespace HWModules
         public bool motorStopped = false;
         public bool increasingBuoyancy = false;
         public bool decreasingBuoyancy = false;
+        /// <summary>
+        /// Taken by stopMotor and around the PID's pump command, so a stop and a jog never
+        /// interleave and the direction flags follow the last command sent to the drive.
+        /// </summary>
+        public readonly object pumpLock = new object();
         public static bool valveOpen;//Determined by adi sensor
 
         /// <summary>
@@ -234,14 +239,17 @@ namespace HWModules
 
         public void stopMotor()
         {
-            //stop the pump motor
-            pumpMotor.stopMotor();
+            lock (pumpLock)
+            {
+                //stop the pump motor
+                pumpMotor.stopMotor();
 
-            // Both direction flags are cleared here, because moveBellowsInsideLimits uses them to
-            // decide whether to issue a new jog.
-            increasingBuoyancy = false;
-            decreasingBuoyancy = false;
-            motorStopped = true;
+                // Both direction flags are cleared here, because moveBellowsInsideLimits uses them to
+                // decide whether to issue a new jog.
+                increasingBuoyancy = false;
+                decreasingBuoyancy = false;
+                motorStopped = true;
+            }
         }
 
         public int exerciseBellows()

@@ -1331,6 +1331,9 @@ namespace HWModules
 
                         if (SV.RunPVPID)
                         {
+                            // startSurfacing clears RunPVPID and stops the pump under this lock, so
+                            // a PID jog cannot reach the drive after that stop.
+                            lock (buoyancyEngine.pumpLock)
                             if (SV.RunPVPID)
                             {
                                 // The controller is fed the raw two-point difference velocity, not

@@ -255,8 +255,11 @@ namespace SWModules
 
         private static void startSurfacing()
         {
-            SV.RunPVPID = false;
-            buoyancyEngine.stopMotor();
+            lock (buoyancyEngine.pumpLock)
+            {
+                SV.RunPVPID = false;
+                buoyancyEngine.stopMotor();
+            }
             surfaceBellowsSet = false;
             SV.CurrentState = CPFStates.SURFACING;
             showState();
